@@ -234,14 +234,10 @@ internal class Cfg {
 /// Enum settings are saved in the file by member name, so renaming a member loses the choice a user
 /// has stored.
 /// </summary>
-enum RnDGear { Unlocked, All }
+enum RnDGear { Unlocked, All, None }
 enum ListMode { Blacklist, Whitelist }
 
 /// <summary>
 /// These are saved by name as well. LookFrom's Mirage member is the default for LooksFrom.
 /// </summary>
 enum LookFrom { CrewExpendable, Mirage }
-/// <summary>
-/// From's Both member is the default for both Remnants settings.
-/// </summary>
-enum From { CrewExpendable, Remnants, Both }

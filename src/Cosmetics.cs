@@ -41,7 +41,7 @@ namespace CrewExpendable {
         /// </summary>
         public static int Colliders(GameObject body) { if (!Available || !body) return 0; return Inner.Colliders(body); }
         public static int Hats(GameObject body) { if (!Available || !body) return 0; return Inner.Hats(body); }
-        public static int Worn(GameObject body, bool showing) { if (!Available || !body) return 0; return Inner.Worn(body, showing); }
+        public static int Worn(GameObject body, bool showing = false) { if (!Available || !body) return 0; return Inner.Worn(body, showing); }
 
         private static class Inner {
             [MethodImpl(MethodImplOptions.NoInlining)] // Cosmetics lives in MoreCompany.dll
@@ -66,7 +66,7 @@ namespace CrewExpendable {
 
             // Worn at all, or worn and still showing
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public static int Worn(GameObject body, bool showing) {
+            public static int Worn(GameObject body, bool showing = false) {
                 CosmeticApplication a = body.GetComponentInChildren<CosmeticApplication>(true);
                 // With showing false, every spawned piece counts, hidden or not.
                 return a == null ? 0 : a.spawnedCosmetics.Count(c => c != null && (!showing || c.gameObject.activeInHierarchy));

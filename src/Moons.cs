@@ -80,7 +80,7 @@ internal static class Moons
     /// Each unusual ragdoll kind with its weight for this moon - the share of the monsters
     /// inside, outside and by day that cause that kind of death, plus the weight for other deaths.
     /// </summary>
-    public static List<(int, double)> Deaths(SelectableLevel level)
+    public static List<(int Type, double Chance)> Deaths(SelectableLevel level)
     {
         var shares = new Dictionary<string, double>();
         foreach (var src in new[] { level.Enemies, level.OutsideEnemies, level.DaytimeEnemies })

@@ -1,0 +1,215 @@
+// Stand-in for Unity Netcode for GameObjects: the network manager, spawned objects with ids and
+// owners, and named messages as bytes. What crosses to another player's game goes out through
+// Outgoing and comes in through Receive; a message to a client that isn't there is dropped.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using UnityEngine;
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+}
+
+namespace Unity.Netcode
+{
+    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        public const ulong ServerClientId = 0;
+        public static NetworkManager Singleton { get; private set; }
+        public bool IsServer { get; private set; }
+        public bool IsHost => IsServer;
+        public bool IsClient { get; private set; }
+        public bool IsListening => IsServer || IsClient;
+        public ulong LocalClientId { get; private set; }
+        readonly List<ulong> connected = new();
+        public IReadOnlyList<ulong> ConnectedClientsIds => connected;
+        public NetworkSpawnManager SpawnManager { get; } = new();
+        public CustomMessagingManager CustomMessagingManager { get; private set; }
+        public readonly List<GameObject> Prefabs = new();
+        internal ulong nextId;
+
+        /// <summary>Bytes for another player's game: (to client, kind, bytes).</summary>
+        public Action<ulong, string, byte[]> Outgoing;
+        /// <summary>Told of each spawn and despawn here.</summary>
+        public Action<NetworkObject> Spawning, Despawning;
+
+        private void Awake()
+        {
+            Singleton = this;
+            CustomMessagingManager = new CustomMessagingManager(this);
+        }
+
+        public bool StartHost()
+        {
+            IsServer = IsClient = true;
+            LocalClientId = ServerClientId;
+            connected.Clear();
+            connected.Add(ServerClientId);
+            return true;
+        }
+
+        public bool StartClient(ulong id)
+        {
+            IsServer = false;
+            IsClient = true;
+            LocalClientId = id;
+            connected.Clear();
+            connected.Add(ServerClientId);
+            connected.Add(id);
+            return true;
+        }
+
+        public void Connect(ulong id) { if (!connected.Contains(id)) connected.Add(id); }
+
+        public void Shutdown() { IsServer = IsClient = false; connected.Clear(); }
+
+        internal void Send(ulong to, string kind, byte[] bytes)
+        {
+            if (to != LocalClientId && connected.Contains(to)) Outgoing?.Invoke(to, kind, bytes);
+        }
+
+        /// <summary>Bytes that came from another player's game.</summary>
+        public void Receive(ulong from, string kind, byte[] bytes)
+        {
+            if (kind.StartsWith("msg:")) CustomMessagingManager.Deliver(kind[4..], from, bytes);
+        }
+    }
+
+    public class NetworkSpawnManager
+    {
+        public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new();
+    }
+
+    public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+
+    public class CustomMessagingManager
+    {
+        readonly NetworkManager manager;
+        readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new();
+        internal CustomMessagingManager(NetworkManager manager) { this.manager = manager; }
+
+        public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
+        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
+
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
+            NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            if (clientId == manager.LocalClientId) Deliver(messageName, clientId, messageStream.ToArray());
+            else manager.Send(clientId, "msg:" + messageName, messageStream.ToArray());
+        }
+
+        internal void Deliver(string name, ulong from, byte[] bytes)
+        {
+            if (handlers.TryGetValue(name, out var h)) h(from, new FastBufferReader(bytes));
+        }
+    }
+
+    public class FastBufferWriter : IDisposable
+    {
+        readonly MemoryStream stream = new();
+        readonly BinaryWriter writer;
+        readonly int max;
+        public FastBufferWriter(int size, Collections.Allocator allocator, int maxSize = -1)
+        {
+            writer = new BinaryWriter(stream, Encoding.UTF8);
+            max = Math.Max(size, maxSize);
+        }
+        public static int GetWriteSize(string s, bool oneByteChars = false) => 4 + (oneByteChars ? s.Length : s.Length * 2);
+        public void WriteValueSafe(ulong v) => Check(() => writer.Write(v));
+        public void WriteValueSafe(int v) => Check(() => writer.Write(v));
+        public void WriteValueSafe(string s, bool oneByteChars = false) => Check(() => writer.Write(s));
+        void Check(Action write)
+        {
+            write();
+            if (stream.Length > max) throw new OverflowException("Writing past the end of the buffer");
+        }
+        public byte[] ToArray() => stream.ToArray();
+        public void Dispose() => writer.Dispose();
+    }
+
+    public class FastBufferReader : IDisposable
+    {
+        readonly BinaryReader reader;
+        public FastBufferReader(byte[] bytes) { reader = new BinaryReader(new MemoryStream(bytes), Encoding.UTF8); }
+        public void ReadValueSafe(out ulong v) => v = reader.ReadUInt64();
+        public void ReadValueSafe(out int v) => v = reader.ReadInt32();
+        public void ReadValueSafe(out string s, bool oneByteChars = false) => s = reader.ReadString();
+        public void Dispose() => reader.Dispose();
+    }
+
+    public class NetworkObject : MonoBehaviour
+    {
+        public ulong NetworkObjectId { get; internal set; }
+        public bool IsSpawned { get; internal set; }
+        public ulong OwnerClientId { get; internal set; }
+        /// <summary>The registered prefab this was made from, by name.</summary>
+        public string PrefabName;
+        public bool IsOwner => NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
+
+        public void Spawn(bool destroyWithScene = false)
+        {
+            var nm = NetworkManager.Singleton;
+            if (nm == null || !nm.IsServer) throw new InvalidOperationException("Only the server can spawn objects");
+            Spawned(++nm.nextId, NetworkManager.ServerClientId);
+        }
+
+        /// <summary>Listed under this id, with its behaviours told so.</summary>
+        public void Spawned(ulong id, ulong owner)
+        {
+            NetworkObjectId = id;
+            OwnerClientId = owner;
+            IsSpawned = true;
+            NetworkManager.Singleton.SpawnManager.SpawnedObjects[id] = this;
+            foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
+            NetworkManager.Singleton.Spawning?.Invoke(this);
+        }
+
+        public void Despawn(bool destroy = true)
+        {
+            if (!IsSpawned) return;
+            var nm = NetworkManager.Singleton;
+            IsSpawned = false;
+            nm.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+            foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
+            nm.Despawning?.Invoke(this);
+            if (destroy) Destroy(gameObject);
+        }
+
+        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
+        public void RemoveOwnership() => OwnerClientId = NetworkManager.ServerClientId;
+    }
+
+    public struct NetworkObjectReference
+    {
+        readonly ulong id;
+        public NetworkObjectReference(NetworkObject o) { id = o.NetworkObjectId; }
+        public static implicit operator NetworkObjectReference(NetworkObject o) => new(o);
+        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        {
+            var nm = networkManager ?? NetworkManager.Singleton;
+            networkObject = null;
+            return nm != null && nm.SpawnManager.SpawnedObjects.TryGetValue(id, out networkObject) && networkObject;
+        }
+    }
+
+    public abstract class NetworkBehaviour : MonoBehaviour
+    {
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public ulong NetworkObjectId => NetworkObject?.NetworkObjectId ?? 0;
+        public bool IsSpawned => NetworkObject is { IsSpawned: true };
+        public ulong OwnerClientId => NetworkObject?.OwnerClientId ?? 0;
+        public bool IsOwner => NetworkObject is { IsOwner: true };
+        public bool IsServer => NetworkManager.Singleton is { IsServer: true };
+        public bool IsHost => IsServer;
+        public bool IsClient => NetworkManager.Singleton is { IsClient: true };
+        public virtual void OnNetworkSpawn() { }
+        public virtual void OnNetworkDespawn() { }
+        public virtual void OnDestroy() { }
+    }
+}
