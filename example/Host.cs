@@ -103,8 +103,8 @@ public partial class Host
 
     void Land(string moon)
     {
-        int id = Array.FindIndex(Sor.levels, l => l.PlanetName.Split(' ')[0] == moon
-            || l.PlanetName.Contains(moon, StringComparison.OrdinalIgnoreCase) || l.sceneName == moon);
+        int id = Array.FindIndex(Sor.levels, l => l.PlanetName.Split(' ')[0] == moon || l.sceneName == moon);
+        if (id < 0) id = Array.FindIndex(Sor.levels, l => l.PlanetName.Contains(moon, StringComparison.OrdinalIgnoreCase));
         if (id < 0) { screen.WriteLine($"No moon called {moon}: {string.Join(", ", Sor.levels.Select(l => l.PlanetName))}"); return; }
         if (!Sor.inShipPhase) { screen.WriteLine("The ship has landed already; leave first."); return; }
         Sor.ChangeLevelServerRpc(id, UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits);
@@ -131,6 +131,8 @@ public partial class Host
                 : $", raised: suit {raised.Look.Suit ?? "-"}, design {raised.Look.Tailor ?? "-"}, cosmetics {Count(raised.Look.Cosmetics)}, showing {(e as MaskedPlayerEnemy)?.rendererLOD0?.sharedMaterial?.name}";
             screen.WriteLine($"  #{e.NetworkObjectId} {e.enemyType.enemyName} at {At(e.transform.position)}{(e.isEnemyDead ? ", dead" : "")}{look}");
         }
+        var doors = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Where(d => !d.isEntranceToBuilding).OrderBy(d => d.entranceId).ToList();
+        if (doors.Count > 0) screen.WriteLine("doors: " + string.Join(", ", doors.Select(d => $"{(d.entranceId == 0 ? "main entrance" : "fire exit " + d.entranceId)} {At(d.entrancePoint.position)}")));
         var vents = Rm.allEnemyVents.Where(v => v != null).ToList();
         screen.WriteLine($"{vents.Count} vents: " + string.Join(", ", vents.Select(v => $"{At(v.transform.position)} {(v.occupied ? v.enemyType.enemyName : "free")}")));
     }
