@@ -128,6 +128,7 @@ public static class Content
             bone.transform.localPosition = new Vector3((i % 3 - 1) * 0.15f, 0.1f + i * 0.15f, 0);
             parts.Add(bone.AddComponent<Rigidbody>());
             bone.AddComponent<BoxCollider>().size = Vector3.one * 0.15f;
+            if (i > 0) bone.AddComponent<CharacterJoint>().connectedBody = parts[i - 1];
         }
         info.bodyParts = parts.ToArray();
         skin.bones = parts.Select(p => p.transform).ToArray();

@@ -40,6 +40,8 @@ public partial class Host
         SceneManager.LoadScene("MainMenu");
         GameNetworkManager.Instance.StartHost();
         Wait(0.1f);
+        int kept = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Count(g => g.isInShipRoom);
+        if (kept > 0) screen.WriteLine($"The ship holds {kept} items from the save.");
     }
 
     public string Output()
@@ -114,7 +116,17 @@ public partial class Host
         screen.WriteLine($"Landed on {Sor.currentLevel.PlanetName}: {Rm.insideAINodes.Length} rooms inside, scrap total ${Rm.totalScrapValueInLevel}");
     }
 
-    static string At(Vector3 p) => $"({p.x:0.0}, {p.y:0.0}, {p.z:0.0})";
+    static string At(Vector3 p) => $"({p.x:0.00}, {p.y:0.00}, {p.z:0.00})";
+
+    // How far the pose's parts spread: across, up and along.
+    static string Size(float[] pose)
+    {
+        if (pose == null || pose.Length < 7) return "none";
+        var parts = Enumerable.Range(0, pose.Length / 7).Select(i => new Vector3(pose[i * 7], pose[i * 7 + 1], pose[i * 7 + 2])).ToList();
+        var lo = parts.Aggregate(Vector3.Min);
+        var hi = parts.Aggregate(Vector3.Max);
+        return $"{pose.Length / 7} parts over {hi.x - lo.x:0.0} x {hi.y - lo.y:0.0} x {hi.z - lo.z:0.0} m";
+    }
 
     void Look()
     {
@@ -144,7 +156,7 @@ public partial class Host
         var s = $"#{g.NetworkObjectId} {g.itemProperties.itemName}{(g.itemProperties.isScrap ? $" ${g.scrapValue}" : "")} at {At(g.transform.position)}"
             + (g.isHeld ? " (held)" : g.isInShipRoom ? " (in the ship)" : "");
         if (g is CrewBody b && b.Look is { } l)
-            s += $": kind {Sor.playerRagdolls[l.Kind].name.Replace("PlayerRagdoll", "").Replace(" Variant", "") switch { "" => "plain", var k => k }}, suit {l.Suit ?? "-"}, design {l.Tailor ?? "-"}, flies {l.Flies}, cosmetics {Count(l.Cosmetics)}, pose {(l.Pose?.Length ?? 0) / 7} parts";
+            s += $": kind {Sor.playerRagdolls[l.Kind].name.Replace("PlayerRagdoll", "").Replace(" Variant", "") switch { "" => "plain", var k => k }}, suit {l.Suit ?? "-"}, design {l.Tailor ?? "-"}, flies {l.Flies}, cosmetics {Count(l.Cosmetics)}, pose {Size(l.Pose)}";
         if (g.itemProperties.requiresBattery && g.insertedBattery != null) s += $", charge {g.insertedBattery.charge:P0}";
         return s;
     }

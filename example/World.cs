@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 
 namespace Example;
@@ -13,6 +15,8 @@ namespace Example;
 public class World
 {
     static readonly string[] Own = { "Game", "Mods", "CrewExpendable", "Example" };
+    // Harmony's state is the process's: one game at a time patches or runs.
+    static readonly object Gate = new();
     readonly object host;
     readonly Type type;
 
@@ -21,7 +25,19 @@ public class World
         readonly string dir;
         public Context(string dir) : base(isCollectible: false) { this.dir = dir; }
         protected override Assembly Load(AssemblyName name) =>
-            Array.IndexOf(Own, name.Name) >= 0 ? LoadFromAssemblyPath(Path.Combine(dir, name.Name + ".dll")) : null;
+            Array.IndexOf(Own, name.Name) >= 0 ? LoadFromStream(new MemoryStream(Fresh(File.ReadAllBytes(Path.Combine(dir, name.Name + ".dll"))))) : null;
+
+        // Harmony finds a patch's method again by its module's id, so each World's copy gets an id of its own.
+        static byte[] Fresh(byte[] image)
+        {
+            using var pe = new PEReader(new MemoryStream(image));
+            var md = pe.GetMetadataReader();
+            var id = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
+            var fresh = Guid.NewGuid().ToByteArray();
+            for (int i = 0; i + 16 <= image.Length; i++)
+                if (image.AsSpan(i, 16).SequenceEqual(id)) fresh.CopyTo(image, i);
+            return image;
+        }
     }
 
     public World(string dir, string[] mods, int seed, bool selfTest)
@@ -29,10 +45,13 @@ public class World
         var bin = Path.GetDirectoryName(typeof(World).Assembly.Location);
         var context = new Context(bin);
         type = context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.Host");
-        host = Activator.CreateInstance(type, dir, mods, seed, selfTest);
+        lock (Gate) host = Activator.CreateInstance(type, dir, mods, seed, selfTest);
     }
 
-    object Call(string name, params object[] args) => type.GetMethod(name).Invoke(host, args);
+    object Call(string name, params object[] args)
+    {
+        lock (Gate) return type.GetMethod(name).Invoke(host, args);
+    }
 
     public void Do(string command) => Call(nameof(Host.Do), command);
     public void Step(float dt) => Call(nameof(Host.Step), dt);

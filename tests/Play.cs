@@ -55,6 +55,7 @@ public class Play
         public string Cosmetics => Field("cosmetics");
         public int? Charge => Regex.Match(Rest, @"charge (\d+) ?%") is { Success: true } m ? int.Parse(m.Groups[1].Value) : null;
         string Field(string name) => Regex.Match(Rest, name + @" ([^,]+)").Groups[1].Value;
+        public float Tall => float.Parse(Regex.Match(Rest, @"parts over [\d.]+ x ([\d.]+) x").Groups[1].Value, CultureInfo.InvariantCulture);
         public float Distance(Thing o) => MathF.Sqrt((X - o.X) * (X - o.X) + (Z - o.Z) * (Z - o.Z));
         public float Distance((float x, float y, float z) p) => MathF.Sqrt((X - p.x) * (X - p.x) + (Z - p.z) * (Z - p.z));
     }
@@ -68,6 +69,15 @@ public class Play
             F(m.Groups[4].Value), F(m.Groups[5].Value), F(m.Groups[6].Value), m.Groups[7].Value)).ToList();
 
     public List<Thing> Look() => Things(Do("look"));
+    public Thing Item(ulong id) => Look().Single(t => t.Id == id);
+    public List<Thing> Letters() => Look().Where(t => t.Name == "Letter").ToList();
+
+    /// <summary>What came on the screen in this output, each shown text whole.</summary>
+    public static List<string> Screen(string output) => Regex.Matches(output, @"(?m)^\[screen\] (.*(?:\n {9}.*)*)")
+        .Select(m => m.Groups[1].Value.Replace("\n         ", "\n")).ToList();
+
+    /// <summary>Picks the item up and leaves it in the ship.</summary>
+    public void Ship(ulong id) { Do($"grab {id}"); Do("drop ship"); }
     public List<Thing> Bodies() => Look().Where(t => t.Name == "Body" && t.Rest.Contains("kind")).ToList();
 
     /// <summary>The doors inside, by name: "main entrance", "fire exit 1", ...</summary>

@@ -34,9 +34,31 @@ public class Terminal : NetworkBehaviour
     public int textAdded, groupCredits;
     public TerminalNode currentNode;
     public bool modifyingText;
+    public string currentText = "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
+
+    /// <summary>Enter pressed: the node for what was typed, or the terminal's complaint.</summary>
+    public void OnSubmit()
+    {
+        var node = ParsePlayerSentence();
+        if (node == null)
+        {
+            node = ScriptableObject.CreateInstance<TerminalNode>();
+            node.displayText = "[There was no action supplied with the word.]\n\n";
+        }
+        LoadNewNode(node);
+    }
+
+    public void LoadNewNode(TerminalNode node)
+    {
+        currentNode = node;
+        modifyingText = true;
+        screenText.text = currentText = "\n\n" + node.displayText.Replace("[numberOfItemsOnRoute]", "");
+        textAdded = 0;
+        modifyingText = false;
+    }
 
     /// <summary>The node for the keyword typed at the end of the screen, or null.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -23,6 +23,7 @@ namespace UnityEngine
             Time.time += dt;
             Time.realtimeSinceStartup += dt;
             Time.frameCount++;
+            Physics.Simulate();
             var live = Object.All<MonoBehaviour>().Where(Running).ToList();
             foreach (var m in live) if (!m.started && Running(m)) { m.started = true; Call(m, "Start"); }
             foreach (var m in live) if (m.started && Running(m)) Call(m, "Update");

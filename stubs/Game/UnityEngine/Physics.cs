@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics: rays, line casts and sphere checks against enabled BoxColliders by
 // layer mask; rigidbodies that hold what is set on them and never move.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -77,7 +78,13 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void WakeUp() { }
+        internal Vector3 last;
+        internal bool seen;
     }
+
+    /// <summary>Holds two bodies together: when one is moved, what hangs from it is moved along.</summary>
+    public class Joint : Component { public Rigidbody connectedBody; }
+    public class CharacterJoint : Joint { }
 
     public struct RaycastHit
     {
@@ -95,6 +102,28 @@ namespace UnityEngine
 
     public static class Physics
     {
+        /// <summary>
+        /// Nothing falls, but jointed bodies hang together: the free bodies joined (through any
+        /// chain of joints) to a kinematic one that moved are moved by as much, unless they moved too.
+        /// </summary>
+        internal static void Simulate()
+        {
+            var joints = Object.FindObjectsOfType<Joint>().Where(j => j.connectedBody != null && j.GetComponent<Rigidbody>() != null).ToList();
+            var links = new Dictionary<Rigidbody, List<Rigidbody>>();
+            void Link(Rigidbody a, Rigidbody b) { if (!links.TryGetValue(a, out var l)) links[a] = l = new(); l.Add(b); }
+            foreach (var j in joints) { Link(j.GetComponent<Rigidbody>(), j.connectedBody); Link(j.connectedBody, j.GetComponent<Rigidbody>()); }
+            var moved = new HashSet<Rigidbody>();
+            foreach (var lead in links.Keys.Where(b => b.isKinematic && b.seen && b.position != b.last).ToList())
+            {
+                var delta = lead.position - lead.last;
+                var queue = new Queue<Rigidbody>(new[] { lead });
+                while (queue.Count > 0)
+                    foreach (var next in links[queue.Dequeue()])
+                        if (!next.isKinematic && next.position == next.last && moved.Add(next)) { next.position += delta; queue.Enqueue(next); }
+            }
+            foreach (var b in Object.FindObjectsOfType<Rigidbody>()) { b.last = b.position; b.seen = true; }
+        }
+
         static BoxCollider[] Boxes(int mask, QueryTriggerInteraction q) => Object.FindObjectsOfType<BoxCollider>()
             .Where(b => b.enabled && (mask & 1 << b.gameObject.layer) != 0 && (!b.isTrigger || q != QueryTriggerInteraction.Ignore)).ToArray();
 
