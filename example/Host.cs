@@ -99,8 +99,11 @@ public partial class Host
         if (!done) screen.WriteLine($"Unknown command: {command}");
     }
 
+    // A mod by name, or by name@version.
     static IEnumerable<Type> Mods(string[] names) => names.Select(n => typeof(MoreCompany.MainClass).Assembly.GetTypes()
-        .FirstOrDefault(t => t.GetCustomAttributes(typeof(BepInPlugin), false).Length > 0 && t.Namespace?.Split('.')[0] == n)
+        .Where(t => t.GetCustomAttributes(typeof(BepInPlugin), false).FirstOrDefault() is BepInPlugin p && t.Namespace == n.Split('@')[0]
+            && (!n.Contains('@') || p.Version.ToString() == n.Split('@')[1]))
+        .OrderBy(t => ((BepInPlugin)t.GetCustomAttributes(typeof(BepInPlugin), false)[0]).Version).FirstOrDefault()
         ?? throw new ArgumentException("no such mod: " + n));
 
     void Land(string moon)
@@ -140,7 +143,10 @@ public partial class Host
         {
             var raised = e.GetComponent<RaisedLook>();
             var look = raised == null ? "" : raised.Look == null ? ", raised (its look left to Mirage)"
-                : $", raised: suit {raised.Look.Suit ?? "-"}, design {raised.Look.Tailor ?? "-"}, cosmetics {Count(raised.Look.Cosmetics)}, showing {(e as MaskedPlayerEnemy)?.rendererLOD0?.sharedMaterial?.name}";
+                : $", raised: suit {raised.Look.Suit ?? "-"}, design {raised.Look.Tailor ?? "-"}, cosmetics {Count(raised.Look.Cosmetics)}";
+            if (e is MaskedPlayerEnemy m)
+                look += $", wearing {m.rendererLOD0?.sharedMaterial?.name} and {m.GetComponentsInChildren<MoreCompany.Cosmetics.CosmeticInstance>().Length} cosmetics"
+                    + (m.GetComponent<Mirage.MimicPlayer>() is { } voice ? $", voice {(voice.mimickingPlayer != null ? "of " + voice.mimickingPlayer.playerUsername : "silent")}" : "");
             screen.WriteLine($"  #{e.NetworkObjectId} {e.enemyType.enemyName} at {At(e.transform.position)}{(e.isEnemyDead ? ", dead" : "")}{look}");
         }
         var doors = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Where(d => !d.isEntranceToBuilding).OrderBy(d => d.entranceId).ToList();
@@ -157,6 +163,7 @@ public partial class Host
             + (g.isHeld ? " (held)" : g.isInShipRoom ? " (in the ship)" : "");
         if (g is CrewBody b && b.Look is { } l)
             s += $": kind {Sor.playerRagdolls[l.Kind].name.Replace("PlayerRagdoll", "").Replace(" Variant", "") switch { "" => "plain", var k => k }}, suit {l.Suit ?? "-"}, design {l.Tailor ?? "-"}, flies {l.Flies}, cosmetics {Count(l.Cosmetics)}, pose {Size(l.Pose)}";
+        if (g.GetComponent<Remnants.Behaviours.BodySuitBehaviour>() is { } theirs) s += $": Remnants' body, suit {RemnantsMod.LookOf(theirs).Suit}";
         if (g.itemProperties.requiresBattery && g.insertedBattery != null) s += $", charge {g.insertedBattery.charge:P0}";
         return s;
     }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Metadata;
@@ -24,10 +26,11 @@ public class World
     {
         readonly string dir;
         public Context(string dir) : base(isCollectible: false) { this.dir = dir; }
+
+        // Harmony finds a patch's method again by its module's id, so each World's copy gets an id of its own.
         protected override Assembly Load(AssemblyName name) =>
             Array.IndexOf(Own, name.Name) >= 0 ? LoadFromStream(new MemoryStream(Fresh(File.ReadAllBytes(Path.Combine(dir, name.Name + ".dll"))))) : null;
 
-        // Harmony finds a patch's method again by its module's id, so each World's copy gets an id of its own.
         static byte[] Fresh(byte[] image)
         {
             using var pe = new PEReader(new MemoryStream(image));
@@ -44,8 +47,25 @@ public class World
     {
         var bin = Path.GetDirectoryName(typeof(World).Assembly.Location);
         var context = new Context(bin);
-        type = context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.Host");
-        lock (Gate) host = Activator.CreateInstance(type, dir, mods, seed, selfTest);
+        lock (Gate)
+        {
+            Resolve(Own.Select(n => context.LoadFromAssemblyName(new AssemblyName(n))).ToList());
+            type = context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.Host");
+            host = Activator.CreateInstance(type, dir, mods, seed, selfTest);
+        }
+    }
+
+    // Harmony builds a patched method anew from its body, finding what the body names by assembly
+    // name, first in a cache of its own: while a World is made and patched, that is its own copies.
+    static void Resolve(List<Assembly> mine)
+    {
+        var helper = typeof(HarmonyLib.Harmony).Assembly.GetType("MonoMod.Utils.ReflectionHelper");
+        object Cache(string name) => helper.GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
+        ((System.Collections.IDictionary)Cache("ResolveReflectionCache")).Clear();
+        ((System.Collections.IDictionary)Cache("AssemblyCache")).Clear();
+        var all = (Dictionary<string, WeakReference[]>)Cache("AssembliesCache");
+        all.Clear();
+        foreach (var a in mine) all[a.GetName().FullName] = new[] { new WeakReference(a) };
     }
 
     object Call(string name, params object[] args)

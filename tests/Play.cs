@@ -23,12 +23,12 @@ public class Play
         Started = Session.Output();
     }
 
-    public static string ConfigPath(string dir) => Path.Combine(dir, "BepInEx", "config", "solnebex.crewexpendable.cfg");
+    public static string ConfigPath(string dir, string guid = "solnebex.crewexpendable") => Path.Combine(dir, "BepInEx", "config", guid + ".cfg");
 
-    /// <summary>Lines such as "Bodies.MaxBodies = 0", written into the mod's config file.</summary>
-    public static void Settings(string dir, string settings)
+    /// <summary>Lines such as "Bodies.MaxBodies = 0", written into the config file of the mod with this GUID.</summary>
+    public static void Settings(string dir, string settings, string guid = "solnebex.crewexpendable")
     {
-        var path = ConfigPath(dir);
+        var path = ConfigPath(dir, guid);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         var text = File.Exists(path) ? File.ReadAllText(path) : "";
         foreach (var line in settings.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))

@@ -143,7 +143,7 @@ public class PlayerTests
         play.Do($"mimic {body.Id}");
         var raised = play.Do("wait 8") + play.Do("look");
         Assert.Contains("A mimic raised a body", raised);
-        Assert.Contains($"raised: suit {body.Suit}, design -, cosmetics none, showing {body.Suit.Replace(" ", "")}", raised);
+        Assert.Contains($"raised: suit {body.Suit}, design -, cosmetics none, wearing {body.Suit.Replace(" ", "")}", raised);
 
         Assert.Null(Raised("Mimics.RaiseBodies = false", Whole));
         Assert.Null(Raised("Mimics.Chance = 0", Whole));
