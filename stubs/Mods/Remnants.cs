@@ -122,12 +122,13 @@ namespace Remnants.Behaviours
         /// <summary>One of its bodies at each spot, in a suit.</summary>
         public void SpawnBodiesOnPositions(List<Vector3> positions, bool fromOthers)
         {
-            var suits = StartOfRound.Instance.unlockablesList.unlockables;
+            var unlockables = StartOfRound.Instance.unlockablesList.unlockables;
+            var suits = Enumerable.Range(0, unlockables.Count).Where(i => unlockables[i].suitMaterial != null).ToList();
             foreach (var at in positions.ToList())
             {
                 var prefab = Prefabs[Random.Range(0, Prefabs.Count)];
                 var go = Object.Instantiate(prefab, at + Vector3.up * 0.3f, Quaternion.identity, RoundManager.Instance.spawnedScrapContainer);
-                go.GetComponent<BodySuitBehaviour>().suitIndex = Random.Range(0, suits.Count(s => s.suitMaterial != null));
+                go.GetComponent<BodySuitBehaviour>().suitIndex = suits[Random.Range(0, suits.Count)];
                 go.GetComponent<GrabbableObject>().fallTime = 0;
                 go.GetComponent<NetworkObject>().Spawn();
                 go.GetComponent<GrabbableObject>().SetScrapValue(Random.Range(10, 41));
