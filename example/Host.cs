@@ -28,7 +28,10 @@ public partial class Host
     static RoundManager Rm => RoundManager.Instance;
     static PlayerControllerB Me => Sor.localPlayerController;
 
-    public Host(string dir, string[] mods, int seed, bool selfTest)
+    /// <summary>One frame of the whole session, when there is one; else this game steps alone.</summary>
+    public Action Tick;
+
+    public Host(string dir, string[] mods, int seed, bool selfTest, ulong client)
     {
         Debug.Output = screen;
         Directory.CreateDirectory(dir);
@@ -38,6 +41,7 @@ public partial class Host
         Chainloader.Start(new[] { typeof(LethalLib.Plugin), typeof(CrewExpendable.Plugin) }.Concat(Mods(mods)));
         if (selfTest) { SceneManager.LoadScene("InitScene"); return; }
         SceneManager.LoadScene("MainMenu");
+        if (client != 0) { GameNetworkManager.Instance.StartClient(client); Step(Session.Frame); return; }
         GameNetworkManager.Instance.StartHost();
         Wait(0.1f);
         int kept = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Count(g => g.isInShipRoom);
@@ -67,8 +71,23 @@ public partial class Host
 
     void Wait(float seconds)
     {
-        for (float t = 0; t < seconds - 1e-4f; t += Session.Frame) Step(Session.Frame);
+        for (float t = 0; t < seconds - 1e-4f; t += Session.Frame)
+            if (Tick != null) Tick(); else Step(Session.Frame);
     }
+
+    /// <summary>The bytes this game has for the other's, taken.</summary>
+    public List<(ulong, string, byte[])> Take()
+    {
+        var nm = NetworkManager.Singleton;
+        var out_ = nm.Outbox.ToList();
+        nm.Outbox.Clear();
+        return out_;
+    }
+
+    public void Receive(ulong from, string kind, byte[] bytes) => NetworkManager.Singleton.Receive(from, kind, bytes);
+
+    /// <summary>A second player's game joins this one.</summary>
+    public void Connect(ulong client) => NetworkManager.Singleton.Connect(client);
 
     public void Do(string line)
     {
@@ -84,7 +103,7 @@ public partial class Host
                 default: Extra(words[0], arg); break;
             }
         }
-        catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentException)
+        catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentException or InvalidOperationException)
         {
             screen.WriteLine($"Can't do that: {e.Message}");
         }

@@ -43,7 +43,7 @@ public class World
         }
     }
 
-    public World(string dir, string[] mods, int seed, bool selfTest)
+    public World(string dir, string[] mods, int seed, bool selfTest, ulong client = 0)
     {
         var bin = Path.GetDirectoryName(typeof(World).Assembly.Location);
         var context = new Context(bin);
@@ -51,7 +51,7 @@ public class World
         {
             Resolve(Own.Select(n => context.LoadFromAssemblyName(new AssemblyName(n))).ToList());
             type = context.LoadFromAssemblyName(new AssemblyName("Example")).GetType("Example.Host");
-            host = Activator.CreateInstance(type, dir, mods, seed, selfTest);
+            host = Activator.CreateInstance(type, dir, mods, seed, selfTest, client);
         }
     }
 
@@ -77,4 +77,8 @@ public class World
     public void Step(float dt) => Call(nameof(Host.Step), dt);
     public string Output() => (string)Call(nameof(Host.Output));
     public bool Quitting => (bool)Call("get_" + nameof(Host.Quitting));
+    public List<(ulong, string, byte[])> Take() => (List<(ulong, string, byte[])>)Call(nameof(Host.Take));
+    public void Receive(ulong from, string kind, byte[] bytes) => Call(nameof(Host.Receive), from, kind, bytes);
+    public void Connect(ulong client) => Call(nameof(Host.Connect), client);
+    public Action Tick { set { lock (Gate) type.GetField(nameof(Host.Tick)).SetValue(host, value); } }
 }

@@ -46,6 +46,12 @@ public class Play
 
     public string Do(string command) => Session.Do(command);
 
+    /// <summary>The second player's lines of some output, without their mark.</summary>
+    public static string Client(string output) => string.Join("\n", output.Split('\n').Where(l => l.StartsWith("[player 2] ")).Select(l => l[11..]));
+
+    /// <summary>The host's lines of some output.</summary>
+    public static string Host(string output) => string.Join("\n", output.Split('\n').Where(l => !l.StartsWith("[player 2] ")));
+
     public record Thing(ulong Id, string Name, int Value, float X, float Y, float Z, string Rest)
     {
         public string Kind => Field("kind");

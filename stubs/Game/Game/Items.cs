@@ -140,6 +140,7 @@ public class GrabbableObject : NetworkBehaviour
 
     public void SyncBatteryServerRpc(int charge)
     {
+        if (IsServer) NetworkManager.Singleton.ClientRpc("battery", null, NetworkObjectId, charge);
         float c = charge / 100f;
         insertedBattery = new Battery(c <= 0, c);
     }

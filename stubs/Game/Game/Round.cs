@@ -70,6 +70,12 @@ public class EnemyAI : NetworkBehaviour
     public SkinnedMeshRenderer[] skinnedMeshRenderers = new SkinnedMeshRenderer[0];
     public MeshRenderer[] meshRenderers = new MeshRenderer[0];
 
+    /// <summary>Every player's game lists the enemy once it is there.</summary>
+    public virtual void Start()
+    {
+        if (RoundManager.Instance != null && !RoundManager.Instance.SpawnedEnemies.Contains(this)) RoundManager.Instance.SpawnedEnemies.Add(this);
+    }
+
     public virtual void SetEnemyOutside(bool outside = false) => isOutside = outside;
 
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false)
@@ -89,8 +95,9 @@ public class MaskedPlayerEnemy : EnemyAI
     public SkinnedMeshRenderer rendererLOD0, rendererLOD1, rendererLOD2;
 
     /// <summary>A mimic copies a player, in their suit, unless it may come without one.</summary>
-    public virtual void Start()
+    public override void Start()
     {
+        base.Start();
         if (mimickingPlayer == null && !allowSpawningWithoutPlayer)
         {
             mimickingPlayer = StartOfRound.Instance?.allPlayerScripts.FirstOrDefault(p => p != null && !p.isPlayerDead);
@@ -226,7 +233,21 @@ public class RoundManager : NetworkBehaviour
     public bool GotNavMeshPositionResult;
     public System.Random EnemySpawnRandom = new();
 
-    private void Awake() => Instance = this;
+    private void Awake()
+    {
+        Instance = this;
+        var nm = NetworkManager.Singleton;
+        nm.Rpcs["scrapValues"] = a => SyncScrapValuesClientRpc(a[0].ToObject<ulong[]>().Select(id => nm.SpawnManager.SpawnedObjects.TryGetValue(id, out var o) ? (NetworkObjectReference)o : default).ToArray(), a[1].ToObject<int[]>());
+        nm.Rpcs["battery"] = a => { if (nm.SpawnManager.SpawnedObjects.TryGetValue((ulong)a[0], out var o)) o.GetComponent<GrabbableObject>()?.SyncBatteryServerRpc((int)a[1]); };
+        // One who joins on a moon gets the values and charges of what is there.
+        nm.OnClientConnectedCallback += id =>
+        {
+            var items = FindObjectsOfType<GrabbableObject>().Where(g => g.IsSpawned).ToList();
+            var scrap = items.Where(g => g.itemProperties.isScrap).ToList();
+            if (dungeonCompletedGenerating) nm.ClientRpc("scrapValues", id, scrap.Select(g => g.NetworkObjectId).ToArray(), scrap.Select(g => g.scrapValue).ToArray());
+            foreach (var g in items.Where(g => g.insertedBattery != null)) nm.ClientRpc("battery", id, g.NetworkObjectId, Mathf.RoundToInt(g.insertedBattery.charge * 100));
+        };
+    }
 
     /// <summary>The interior from the seed, its post-processing, then on the server the moon's scrap; enemies may come from then on.</summary>
     public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
@@ -276,6 +297,7 @@ public class RoundManager : NetworkBehaviour
     public void SyncScrapValues()
     {
         var scrap = moonScrap.Where(g => g != null && g.IsSpawned).ToArray();
+        NetworkManager.Singleton.ClientRpc("scrapValues", null, scrap.Select(g => g.NetworkObjectId).ToArray(), scrap.Select(g => g.scrapValue).ToArray());
         SyncScrapValuesClientRpc(scrap.Select(g => (NetworkObjectReference)g.NetworkObject).ToArray(), scrap.Select(g => g.scrapValue).ToArray());
     }
 
@@ -384,7 +406,14 @@ public class StartOfRound : NetworkBehaviour
     public bool overrideRandomSeed;
     public int overrideSeedNumber;
 
-    private void Awake() => Instance = this;
+    private void Awake()
+    {
+        Instance = this;
+        var nm = NetworkManager.Singleton;
+        nm.Rpcs["land"] = a => { ChangeLevelServerRpc((int)a[0], 0); StartCoroutine(Land((int)a[1])); };
+        nm.Rpcs["leave"] = a => EndGameServerRpc(0);
+        nm.OnClientConnectedCallback += id => { if (!inShipPhase) nm.ClientRpc("land", id, currentLevelID, randomMapSeed); };
+    }
 
     /// <summary>The round begins in the ship; the host loads the items saved in it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -413,6 +442,7 @@ public class StartOfRound : NetworkBehaviour
     {
         if (!inShipPhase) return;
         randomMapSeed = overrideRandomSeed ? overrideSeedNumber : UnityEngine.Random.Range(1, 100000000);
+        NetworkManager.Singleton.ClientRpc("land", null, currentLevelID, randomMapSeed);
         StartCoroutine(Land(randomMapSeed));
     }
 
@@ -431,6 +461,7 @@ public class StartOfRound : NetworkBehaviour
     public void EndGameServerRpc(int playerClientId)
     {
         if (inShipPhase || shipIsLeaving) return;
+        if (IsServer) NetworkManager.Singleton.ClientRpc("leave", null);
         shipIsLeaving = true;
         foreach (var p in allPlayerScripts) p.TeleportPlayer(elevatorTransform.position);
         RoundManager.Instance.UnloadLevel();

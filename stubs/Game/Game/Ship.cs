@@ -79,7 +79,13 @@ public class HUDManager : NetworkBehaviour
     /// <summary>What the HUD shows, one line each, for whoever watches the screen.</summary>
     public readonly List<string> Shown = new();
 
-    private void Awake() => Instance = this;
+    private void Awake()
+    {
+        Instance = this;
+        var nm = NetworkManager.Singleton;
+        nm.Rpcs["credits"] = a => DisplayCreditsEarning((int)a[0], a[1].ToObject<ulong[]>()
+            .Select(id => nm.SpawnManager.SpawnedObjects.TryGetValue(id, out var o) ? o.GetComponent<GrabbableObject>() : null).Where(g => g != null).ToArray(), (int)a[2]);
+    }
 
     public void DisplayGlobalNotification(string displayText) => Shown.Add(displayText);
 
@@ -105,7 +111,8 @@ public class DepositItemsDesk : NetworkBehaviour
         int credits = (int)(sold.Sum(g => g.scrapValue) * companyBuyingRate);
         var terminal = FindObjectOfType<Terminal>();
         terminal.groupCredits += credits;
-        foreach (var hud in new[] { HUDManager.Instance }) hud.DisplayCreditsEarning(credits, sold, terminal.groupCredits);
+        NetworkManager.Singleton.ClientRpc("credits", null, credits, sold.Select(g => g.NetworkObjectId).ToArray(), terminal.groupCredits);
+        HUDManager.Instance.DisplayCreditsEarning(credits, sold, terminal.groupCredits);
         foreach (var g in sold) g.NetworkObject.Despawn();
     }
 }
@@ -128,6 +135,13 @@ public class GameNetworkManager : MonoBehaviour
     public void StartHost()
     {
         NetworkManager.Singleton.StartHost();
+        SceneManager.LoadScene("SampleSceneRelay");
+    }
+
+    /// <summary>Joins the host's game as this client: the ship's scene, where the host brings it.</summary>
+    public void StartClient(ulong id)
+    {
+        NetworkManager.Singleton.StartClient(id);
         SceneManager.LoadScene("SampleSceneRelay");
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects: the network manager, spawned objects with ids and
 // owners, and named messages as bytes. What crosses to another player's game goes out through
-// Outgoing and comes in through Receive; a message to a client that isn't there is dropped.
+// its Outbox and comes in through Receive; a message to a client that isn't there is dropped. A spawn
+// or despawn on the server reaches every client, and so do the calls the game makes on them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,10 +34,8 @@ namespace Unity.Netcode
         public readonly List<GameObject> Prefabs = new();
         internal ulong nextId;
 
-        /// <summary>Bytes for another player's game: (to client, kind, bytes).</summary>
-        public Action<ulong, string, byte[]> Outgoing;
-        /// <summary>Told of each spawn and despawn here.</summary>
-        public Action<NetworkObject> Spawning, Despawning;
+        /// <summary>Bytes waiting to go out, for whoever carries them: (to client, kind, bytes).</summary>
+        public readonly List<(ulong, string, byte[])> Outbox = new();
 
         private void Awake()
         {
@@ -64,19 +63,69 @@ namespace Unity.Netcode
             return true;
         }
 
-        public void Connect(ulong id) { if (!connected.Contains(id)) connected.Add(id); }
+        /// <summary>A client joins: it gets every object spawned so far, then the game is told.</summary>
+        public void Connect(ulong id)
+        {
+            if (!connected.Contains(id)) connected.Add(id);
+            foreach (var o in SpawnManager.SpawnedObjects.OrderBy(o => o.Key).Select(o => o.Value).ToList()) SendSpawn(o, id);
+            OnClientConnectedCallback?.Invoke(id);
+        }
+
+        public event Action<ulong> OnClientConnectedCallback;
 
         public void Shutdown() { IsServer = IsClient = false; connected.Clear(); }
 
         internal void Send(ulong to, string kind, byte[] bytes)
         {
-            if (to != LocalClientId && connected.Contains(to)) Outgoing?.Invoke(to, kind, bytes);
+            if (to != LocalClientId && connected.Contains(to)) Outbox.Add((to, kind, bytes));
+        }
+
+        /// <summary>On the server: runs the named call on the client given, or on every client.</summary>
+        public void ClientRpc(string name, ulong? to, params object[] args)
+        {
+            var bytes = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(args));
+            foreach (var c in connected.ToList()) if (to == null || c == to) Send(c, "rpc:" + name, bytes);
+        }
+
+        /// <summary>What each call does on a client, by name.</summary>
+        public readonly Dictionary<string, Action<Newtonsoft.Json.Linq.JArray>> Rpcs = new();
+
+        internal void SendSpawn(NetworkObject o, ulong? to = null)
+        {
+            var t = o.transform;
+            ClientRpc("spawn", to, o.PrefabName, o.NetworkObjectId, o.OwnerClientId, t.parent?.name,
+                new[] { t.localPosition.x, t.localPosition.y, t.localPosition.z, t.localRotation.x, t.localRotation.y, t.localRotation.z, t.localRotation.w });
         }
 
         /// <summary>Bytes that came from another player's game.</summary>
         public void Receive(ulong from, string kind, byte[] bytes)
         {
-            if (kind.StartsWith("msg:")) CustomMessagingManager.Deliver(kind[4..], from, bytes);
+            if (kind.StartsWith("msg:")) { CustomMessagingManager.Deliver(kind[4..], from, bytes); return; }
+            if (!kind.StartsWith("rpc:") || IsServer) return;
+            var args = Newtonsoft.Json.Linq.JArray.Parse(Encoding.UTF8.GetString(bytes));
+            switch (kind[4..])
+            {
+                case "spawn": Spawned(args); break;
+                case "despawn":
+                    if (SpawnManager.SpawnedObjects.TryGetValue((ulong)args[0], out var gone)) gone.Despawn();
+                    break;
+                default:
+                    if (Rpcs.TryGetValue(kind[4..], out var rpc)) rpc(args);
+                    break;
+            }
+        }
+
+        // The same registered prefab, with the same id, place and kind of parent.
+        void Spawned(Newtonsoft.Json.Linq.JArray a)
+        {
+            var prefab = Prefabs.FirstOrDefault(p => p.GetComponent<NetworkObject>().PrefabName == (string)a[0]);
+            if (prefab == null) { Debug.LogWarning($"No prefab {a[0]} to spawn here"); return; }
+            var parent = (string)a[3] is { } name ? FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name) : null;
+            var p = a[4].ToObject<float[]>();
+            var go = Instantiate(prefab, parent, false);
+            go.transform.localPosition = new Vector3(p[0], p[1], p[2]);
+            go.transform.localRotation = new Quaternion(p[3], p[4], p[5], p[6]);
+            go.GetComponent<NetworkObject>().Spawned((ulong)a[1], (ulong)a[2]);
         }
     }
 
@@ -156,6 +205,7 @@ namespace Unity.Netcode
             var nm = NetworkManager.Singleton;
             if (nm == null || !nm.IsServer) throw new InvalidOperationException("Only the server can spawn objects");
             Spawned(++nm.nextId, NetworkManager.ServerClientId);
+            nm.SendSpawn(this);
         }
 
         /// <summary>Listed under this id, with its behaviours told so.</summary>
@@ -166,7 +216,6 @@ namespace Unity.Netcode
             IsSpawned = true;
             NetworkManager.Singleton.SpawnManager.SpawnedObjects[id] = this;
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
-            NetworkManager.Singleton.Spawning?.Invoke(this);
         }
 
         public void Despawn(bool destroy = true)
@@ -176,7 +225,7 @@ namespace Unity.Netcode
             IsSpawned = false;
             nm.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
             foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
-            nm.Despawning?.Invoke(this);
+            if (nm.IsServer) nm.ClientRpc("despawn", null, NetworkObjectId);
             if (destroy) Destroy(gameObject);
         }
 
