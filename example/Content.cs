@@ -166,6 +166,9 @@ public static class Content
         var wolf = Enemy<EnemyAI>("Bush Wolf", 1, 2);
         var bees = Enemy<EnemyAI>("Red Locust Bees", 3, 1);
         var manticoil = Enemy<EnemyAI>("Manticoil", 8, 1);
+        var feiopar = Enemy<EnemyAI>("Feiopar", 1, 2);
+        var bloom = Enemy<EnemyAI>("Cadaver Bloom", 2, 1);
+        var growths = Enemy<EnemyAI>("Cadaver Growths", 2, 1);
 
         var exp = Moon("41 Experimentation", "Level1Experimentation", "B", 1f, (bug, 60), (crawler, 30), (spring, 20), (blob, 15), (puffer, 10), (flowerman, 5));
         exp.OutsideEnemies = new() { new(dog, 20), new(giant, 10) };
@@ -174,7 +177,9 @@ public static class Content
         rend.OutsideEnemies = new() { new(dog, 30), new(wolf, 10) };
         rend.DaytimeEnemies = new() { new(manticoil, 10) };
         var titan = Moon("8 Titan", "Level8Titan", "S+", 2.96f, (masked, 25), (jester, 30), (nutcracker, 30), (clay, 15), (girl, 20), (spring, 25), (blob, 10), (crawler, 20));
-        titan.OutsideEnemies = new() { new(giant, 40), new(radmech, 20), new(dog, 20) };
+        titan.OutsideEnemies = new() { new(giant, 40), new(radmech, 20), new(dog, 20), new(feiopar, 10) };
+        titan.Enemies.Add(new(bloom, 10));
+        titan.Enemies.Add(new(growths, 5));
         titan.DaytimeEnemies = new() { new(bees, 10) };
         var company = Moon("71 Gordion", "CompanyBuilding", "Safe", 1f);
         company.spawnEnemiesAndScrap = false;

@@ -1,5 +1,6 @@
 // Stand-in for the Remnants mod: at each landing it spawns scrap copies of store items at spots inside
-// and then bodies of its own there, each with the suit it was saved with. Version 1.4.4 and a later
+// (nearly flat, where they take a battery) and then bodies of its own there, each with the suit it
+// was saved with. Version 1.4.4 and a later
 // one whose plugin is laid out differently, which the mod's settings don't know.
 using System.Collections.Generic;
 using System.Linq;
@@ -111,6 +112,8 @@ namespace Remnants.Behaviours
                 g.fallTime = 0;
                 go.GetComponent<NetworkObject>().Spawn();
                 g.SetScrapValue(rng.Next(8, 30));
+                // What's left behind is nearly flat.
+                if (copy.requiresBattery) g.insertedBattery = new Battery(false, (float)rng.NextDouble() * 0.1f);
             }
         }
     }

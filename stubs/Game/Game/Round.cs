@@ -452,9 +452,9 @@ public class StartOfRound : NetworkBehaviour
         randomMapSeed = seed;
         inShipPhase = false;
         RoundManager.Instance.LoadNewLevel(seed, currentLevel);
-        shipHasLanded = true;
         yield return new WaitForSeconds(3);
         if (IsServer && currentLevel.spawnEnemiesAndScrap) RoundManager.Instance.SyncScrapValues();
+        shipHasLanded = true;
     }
 
     /// <summary>The ship leaves: the day ends and the game is saved.</summary>
