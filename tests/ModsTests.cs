@@ -89,12 +89,15 @@ public class ModsTests
         Assert.Contains("raised", Raise(Landed("Mirage", Sure + "Mirage.UseMiragesLimit = false", other: limit) is var past ? past : null, Whole(past)));
     }
 
+    static readonly string[] Store = { "Walkie-talkie", "Flashlight", "Shovel", "Lockpicker", "Pro-flashlight", "Boombox", "Spray paint", "Zap gun", "Jetpack", "Extension ladder" };
+
+    // Bodies (ours, theirs) and gear (ours, none of it scrap; theirs, scrap copies of store gear).
     static (int ours, int theirs, int ourGear, int theirGear) Count(Play play)
     {
         var look = play.Do("look");
         var things = Play.Things(look);
         return (things.Count(t => t.Rest.Contains("kind ")), things.Count(t => t.Rest.Contains("Remnants' body")),
-            things.Count(t => t.Value == 0 && t.Name != "Letter"), things.Count(t => t.Charge == 100));
+            things.Count(t => t.Value == 0 && t.Name != "Letter"), things.Count(t => t.Value > 0 && Store.Contains(t.Name)));
     }
 
     [Fact]
