@@ -66,7 +66,7 @@ namespace CrewExpendable {
 
             // Worn at all, or worn and still showing
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public static int Worn(GameObject body, bool showing = false) {
+            public static int Worn(GameObject body, bool showing) {
                 CosmeticApplication a = body.GetComponentInChildren<CosmeticApplication>(true);
                 // With showing false, every spawned piece counts, hidden or not.
                 return a == null ? 0 : a.spawnedCosmetics.Count(c => c != null && (!showing || c.gameObject.activeInHierarchy));

@@ -42,7 +42,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public IEnumerable<BepInDependency> Dependencies { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -67,7 +66,6 @@ namespace BepInEx
         public static string GameRootPath { get; set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 }
 
@@ -81,7 +79,6 @@ namespace BepInEx.Bootstrap
         internal static PluginInfo Describe(Type t) => new()
         {
             Metadata = t.GetCustomAttribute<BepInPlugin>(),
-            Dependencies = t.GetCustomAttributes<BepInDependency>().ToList(),
         };
 
         /// <summary>Loads these plugin types, each after the ones it depends on, as components on one object.</summary>
@@ -144,7 +141,5 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -83,7 +83,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) { value = (T)Clamp(defaultValue); }
@@ -96,7 +95,6 @@ namespace BepInEx.Configuration
                 value = (T)Clamp(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.Changed();
             }
         }

@@ -15,9 +15,9 @@ public class Item : ScriptableObject
     public int itemId;
     public GameObject spawnPrefab;
     public bool isScrap, twoHanded, twoHandedAnimation, canBeGrabbedBeforeGameStart, itemSpawnsOnGround = true;
-    public bool saveItemVariable, requiresBattery, syncUseFunction, holdButtonUse;
+    public bool saveItemVariable, requiresBattery, syncUseFunction;
     public int minValue, maxValue, creditsWorth;
-    public float weight = 1, grabAnimationTime, verticalOffset, batteryUsage = 600;
+    public float weight = 1, grabAnimationTime, verticalOffset;
     public string grabAnim;
     public Vector3 positionOffset, rotationOffset, restingRotation;
     public string[] toolTips;
@@ -116,7 +116,6 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void PocketItem() => isPocketed = true;
     public virtual void DiscardItem() { }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
-    public virtual void GrabItem() { }
 
     public void UseItemOnClient(bool buttonDown = true)
     {

@@ -9,7 +9,7 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : NetworkBehaviour
     {
         public string playerUsername = "Player";
-        public ulong playerClientId, actualClientId;
+        public ulong playerClientId;
         public int currentSuitID;
         public bool isInElevator, isInHangarShipRoom, isInsideFactory, isPlayerDead;
         public DeadBodyInfo deadBody;
@@ -37,7 +37,6 @@ namespace GameNetcodeStuff
             g.isHeld = true;
             g.hasHitGround = false;
             g.NetworkObject?.ChangeOwnership(NetworkManager.Singleton.LocalClientId);
-            g.GrabItem();
             g.EquipItem();
         }
 

@@ -14,7 +14,7 @@ public class EnemyType : ScriptableObject
     public GameObject enemyPrefab;
     public int numberSpawned, MaxCount = 1;
     public float PowerLevel = 1;
-    public bool spawningDisabled, isOutsideEnemy, isDaytimeEnemy;
+    public bool spawningDisabled;
 }
 
 public class SpawnableEnemyWithRarity
@@ -51,7 +51,7 @@ public class UnlockableItem
 
 public class UnlockablesList : ScriptableObject { public List<UnlockableItem> unlockables = new(); }
 public class AllItemsList : ScriptableObject { public List<Item> itemsList = new(); }
-public class EndOfGameStats { public int daysSpent, scrapValueCollected; }
+public class EndOfGameStats { public int daysSpent; }
 
 public class EnemyVent : MonoBehaviour
 {
@@ -132,7 +132,7 @@ public class MineshaftElevatorController : NetworkBehaviour { }
 public class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance { get; private set; }
-    public float normalizedTimeOfDay, currentDayTime, totalTime = 720;
+    public float normalizedTimeOfDay, currentDayTime;
     private void Awake() => Instance = this;
 }
 
@@ -220,7 +220,7 @@ public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; private set; }
     public SelectableLevel currentLevel;
-    public GameObject[] insideAINodes = new GameObject[0], outsideAINodes = new GameObject[0];
+    public GameObject[] insideAINodes = new GameObject[0];
     public Transform spawnedScrapContainer;
     public float scrapValueMultiplier = 0.4f, currentEnemyPower;
     public EnemyVent[] allEnemyVents = new EnemyVent[0];

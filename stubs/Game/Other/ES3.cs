@@ -31,10 +31,4 @@ public static class ES3
         Directory.CreateDirectory(Application.persistentDataPath);
         File.WriteAllText(PathOf(filePath), all.ToString());
     }
-
-    public static void DeleteKey(string key, string filePath)
-    {
-        var all = Read(filePath);
-        if (all.Remove(key)) File.WriteAllText(PathOf(filePath), all.ToString());
-    }
 }

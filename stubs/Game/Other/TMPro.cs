@@ -14,7 +14,7 @@ namespace TMPro
         public string text = "";
         public TMP_FontAsset font;
         public float fontSize = 36;
-        public bool richText = true, enableWordWrapping = true;
+        public bool richText = true;
         public TextAlignmentOptions alignment;
 
         /// <summary>About half the font size a character and 1.2 times it a line.</summary>

@@ -25,7 +25,6 @@ namespace Unity.Netcode
         public bool IsServer { get; private set; }
         public bool IsHost => IsServer;
         public bool IsClient { get; private set; }
-        public bool IsListening => IsServer || IsClient;
         public ulong LocalClientId { get; private set; }
         readonly List<ulong> connected = new();
         public IReadOnlyList<ulong> ConnectedClientsIds => connected;
@@ -72,8 +71,6 @@ namespace Unity.Netcode
         }
 
         public event Action<ulong> OnClientConnectedCallback;
-
-        public void Shutdown() { IsServer = IsClient = false; connected.Clear(); }
 
         internal void Send(ulong to, string kind, byte[] bytes)
         {
@@ -170,7 +167,6 @@ namespace Unity.Netcode
         }
         public static int GetWriteSize(string s, bool oneByteChars = false) => 4 + (oneByteChars ? s.Length : s.Length * 2);
         public void WriteValueSafe(ulong v) => Check(() => writer.Write(v));
-        public void WriteValueSafe(int v) => Check(() => writer.Write(v));
         public void WriteValueSafe(string s, bool oneByteChars = false) => Check(() => writer.Write(s));
         void Check(Action write)
         {
@@ -186,7 +182,6 @@ namespace Unity.Netcode
         readonly BinaryReader reader;
         public FastBufferReader(byte[] bytes) { reader = new BinaryReader(new MemoryStream(bytes), Encoding.UTF8); }
         public void ReadValueSafe(out ulong v) => v = reader.ReadUInt64();
-        public void ReadValueSafe(out int v) => v = reader.ReadInt32();
         public void ReadValueSafe(out string s, bool oneByteChars = false) => s = reader.ReadString();
         public void Dispose() => reader.Dispose();
     }
@@ -230,7 +225,6 @@ namespace Unity.Netcode
         }
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
-        public void RemoveOwnership() => OwnerClientId = NetworkManager.ServerClientId;
     }
 
     public struct NetworkObjectReference

@@ -85,11 +85,5 @@ namespace UnityEngine.AI
         }
     }
 
-    public class NavMeshAgent : Behaviour
-    {
-        public float speed = 3.5f;
-        public Vector3 destination;
-        public bool Warp(Vector3 position) { transform.position = position; return true; }
-        public bool SetDestination(Vector3 target) { destination = target; return true; }
-    }
+    public class NavMeshAgent : Behaviour { }
 }

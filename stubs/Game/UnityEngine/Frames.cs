@@ -172,6 +172,5 @@ namespace UnityEngine
     {
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "Props", "", "Room", "", "", "Colliders", "", "", "", "", "", "", "", "", "", "", "ScanNode" };
         public static int NameToLayer(string name) => Array.IndexOf(names, name) is var i && i >= 0 && name != "" ? i : -1;
-        public static int GetMask(params string[] layers) => layers.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
     }
 }

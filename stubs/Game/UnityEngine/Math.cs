@@ -172,8 +172,7 @@ namespace UnityEngine
     /// <summary>Unity's random source, with System.Random underneath.</summary>
     public static class Random
     {
-        static System.Random rng = new();
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        static readonly System.Random rng = new();
         public static float value => (float)rng.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);

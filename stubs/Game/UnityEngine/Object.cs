@@ -228,7 +228,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public bool activeSelf { get => activeSelfField; internal set => activeSelfField = value; }
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         // UI components stand on a RectTransform, which takes the plain Transform's place.
         internal RectTransform UseRectTransform()
@@ -313,7 +312,6 @@ namespace UnityEngine
         [SerializeField] internal bool enabledField = true;
         internal bool awoken, started;
         public bool enabled { get => enabledField; set => enabledField = value; }
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

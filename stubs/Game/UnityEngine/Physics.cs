@@ -72,9 +72,9 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true;
+        public bool isKinematic;
         public Vector3 velocity, angularVelocity;
-        public float maxDepenetrationVelocity, mass = 1;
+        public float maxDepenetrationVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void WakeUp() { }
@@ -92,12 +92,6 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform => collider?.transform;
-    }
-
-    public struct Ray
-    {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
     }
 
     public static class Physics
@@ -145,10 +139,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = -1,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -1,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = -1,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>

@@ -127,8 +127,6 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode;
         public AudioClip clip;
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip) { }
     }
 
     public struct AnimatorStateInfo
@@ -143,7 +141,6 @@ namespace UnityEngine
         public float clipLength = 1;
         float startedAt = float.NegativeInfinity;
         public void SetTrigger(string name) => startedAt = Time.time;
-        public void SetBool(string name, bool value) { }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) =>
             new() { normalizedTime = float.IsNegativeInfinity(startedAt) ? 1 : (Time.time - startedAt) / clipLength };
         public bool IsInTransition(int layer) => false;

@@ -14,9 +14,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentField; set => SetParent(value, true); }
-        public Transform root => parentField == null ? this : parentField.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -73,8 +70,6 @@ namespace UnityEngine
 
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
         public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public bool IsChildOf(Transform t)
         {
