@@ -25,8 +25,7 @@ public partial class Host
         }
     }
 
-    static T Find<T>(ulong id) where T : Component =>
-        NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(id, out var o) && o ? o.GetComponent<T>() : null;
+    static T Find<T>(ulong id) where T : Component => NetworkManager.Singleton.SpawnManager.Find<T>(id);
 
     // Where the player stands: in the ship, inside the building or outside.
     static void Stand(Vector3 at)

@@ -238,7 +238,7 @@ public class RoundManager : NetworkBehaviour
         Instance = this;
         var nm = NetworkManager.Singleton;
         nm.Rpcs["scrapValues"] = a => SyncScrapValuesClientRpc(a[0].ToObject<ulong[]>().Select(id => nm.SpawnManager.SpawnedObjects.TryGetValue(id, out var o) ? (NetworkObjectReference)o : default).ToArray(), a[1].ToObject<int[]>());
-        nm.Rpcs["battery"] = a => { if (nm.SpawnManager.SpawnedObjects.TryGetValue((ulong)a[0], out var o)) o.GetComponent<GrabbableObject>()?.SyncBatteryServerRpc((int)a[1]); };
+        nm.Rpcs["battery"] = a => nm.SpawnManager.Find<GrabbableObject>((ulong)a[0])?.SyncBatteryServerRpc((int)a[1]);
         // One who joins on a moon gets the values and charges of what is there.
         nm.OnClientConnectedCallback += id =>
         {

@@ -84,7 +84,7 @@ public class HUDManager : NetworkBehaviour
         Instance = this;
         var nm = NetworkManager.Singleton;
         nm.Rpcs["credits"] = a => DisplayCreditsEarning((int)a[0], a[1].ToObject<ulong[]>()
-            .Select(id => nm.SpawnManager.SpawnedObjects.TryGetValue(id, out var o) ? o.GetComponent<GrabbableObject>() : null).Where(g => g != null).ToArray(), (int)a[2]);
+            .Select(nm.SpawnManager.Find<GrabbableObject>).Where(g => g != null).ToArray(), (int)a[2]);
     }
 
     public void DisplayGlobalNotification(string displayText) => Shown.Add(displayText);

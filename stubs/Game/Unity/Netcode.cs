@@ -129,6 +129,9 @@ namespace Unity.Netcode
     public class NetworkSpawnManager
     {
         public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new();
+
+        /// <summary>A component of the live object spawned under this id, or null.</summary>
+        public T Find<T>(ulong id) where T : Component => SpawnedObjects.TryGetValue(id, out var o) && o ? o.GetComponent<T>() : null;
     }
 
     public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);

@@ -13,7 +13,6 @@ namespace UnityEngine
     {
         internal static readonly List<Coroutine> Routines = new();
         internal static readonly List<Object> Doomed = new();
-        static readonly List<(float, Action)> later = new();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new();
 
         /// <summary>One frame of the given length: Start, Update, LateUpdate, coroutines, then destroys.</summary>
@@ -22,7 +21,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.time += dt;
             Time.realtimeSinceStartup += dt;
-            Time.frameCount++;
             Physics.Simulate();
             var live = Object.All<MonoBehaviour>().Where(Running).ToList();
             foreach (var m in live) if (!m.started && Running(m)) { m.started = true; Call(m, "Start"); }
@@ -30,11 +28,10 @@ namespace UnityEngine
             foreach (var m in live) if (m.started && Running(m)) Call(m, "LateUpdate");
             foreach (var c in Routines.ToList()) if (!c.done) c.Step();
             Routines.RemoveAll(c => c.done);
-            foreach (var (at, act) in later.Where(l => l.Item1 <= Time.time).ToList()) { later.Remove((at, act)); act(); }
             EndOfFrame();
         }
 
-        internal static void EndOfFrame()
+        static void EndOfFrame()
         {
             while (Doomed.Count > 0)
             {
@@ -43,8 +40,6 @@ namespace UnityEngine
                 Object.Kill(o);
             }
         }
-
-        internal static void Later(float seconds, Action act) => later.Add((Time.time + seconds, act));
 
         static bool Running(MonoBehaviour m) => !m.destroyed && m.enabled && m.gameObject != null && m.gameObject.activeInHierarchy;
 
@@ -134,7 +129,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float realtimeSinceStartup { get; internal set; }
-        public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1;
     }
 
@@ -147,9 +141,8 @@ namespace UnityEngine
         /// <summary>Where the game keeps its saves; the host sets it to a folder in the game's folder.</summary>
         public static string persistentDataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "saves");
         public static bool isQuitting { get; private set; }
-        public static event Action quitting;
 
-        public static void Quit() { isQuitting = true; quitting?.Invoke(); }
+        public static void Quit() => isQuitting = true;
 
         internal static void Log(string text, string stack, LogType type) => logMessageReceived?.Invoke(text, stack, type);
     }

@@ -152,11 +152,6 @@ namespace UnityEngine
             if (o) Frames.Doomed.Add(o);
         }
 
-        public static void Destroy(Object o, float t)
-        {
-            if (t <= 0) Destroy(o); else Frames.Later(t, () => Destroy(o));
-        }
-
         public static void DestroyImmediate(Object o) => Kill(o);
 
         internal static void Kill(Object o)
