@@ -297,20 +297,24 @@ public static class Content
             Word("store", "Welcome to the Company store.\n\n" + string.Join("\n", store.Select(i => $"* {i.itemName}  //  Price: ${i.creditsWorth}")) + "\n\n"),
         };
 
-        // The player, with eyes and a helmet light.
-        var player = new GameObject("Player").AddComponent<PlayerControllerB>();
-        player.playerUsername = "Player #0";
-        var eyes = new GameObject("MainCamera");
-        eyes.transform.SetParent(player.transform, false);
-        eyes.transform.localPosition = new Vector3(0, 1.6f, 0);
-        player.gameplayCamera = eyes.AddComponent<Camera>();
-        var lamp = new GameObject("HelmetLight");
-        lamp.transform.SetParent(eyes.transform, false);
-        player.allHelmetLights = new[] { lamp.AddComponent<Light>() };
-        player.allHelmetLights[0].enabled = false;
-        player.isInElevator = player.isInHangarShipRoom = true;
-        sor.localPlayerController = player;
-        sor.allPlayerScripts = new[] { player };
+        // The players, with eyes and a helmet light; this game's own is the one with its client id.
+        sor.allPlayerScripts = new PlayerControllerB[2];
+        for (int i = 0; i < 2; i++)
+        {
+            var player = sor.allPlayerScripts[i] = new GameObject("Player").AddComponent<PlayerControllerB>();
+            player.playerUsername = $"Player #{i}";
+            player.playerClientId = (ulong)i;
+            var eyes = new GameObject("MainCamera");
+            eyes.transform.SetParent(player.transform, false);
+            eyes.transform.localPosition = new Vector3(0, 1.6f, 0);
+            player.gameplayCamera = eyes.AddComponent<Camera>();
+            var lamp = new GameObject("HelmetLight");
+            lamp.transform.SetParent(eyes.transform, false);
+            player.allHelmetLights = new[] { lamp.AddComponent<Light>() };
+            player.allHelmetLights[0].enabled = false;
+            player.isInElevator = player.isInHangarShipRoom = true;
+        }
+        sor.localPlayerController = sor.allPlayerScripts[NetworkManager.Singleton.LocalClientId];
 
         var nm = NetworkManager.Singleton;
         foreach (var item in Items) nm.Prefabs.Add(item.spawnPrefab);

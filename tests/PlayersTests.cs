@@ -43,6 +43,7 @@ public class PlayersTests
         var read = play.Do("client use");
         var words = Play.Screen(Play.Client(read)).Single();
         Assert.Contains("Letter saved to the terminal", Play.Host(read));
+        play.Do("client drop");
         play.Do($"grab {letter.Id}");
         Assert.Equal(words, Play.Screen(play.Do("use")).Single());
         Assert.Contains(words, play.Do("type letters 1"));
@@ -50,18 +51,22 @@ public class PlayersTests
     }
 
     [Fact]
-    public void TheFamilyLetterComesOnEveryScreen()
+    public void ABodyTheClientCarriesIsWhereTheHostHasItAndSellsWithALetterOnEveryScreen()
     {
-        var play = new Play();
-        play.Do("land Rend");
+        var play = Joined();
         var body = play.Bodies().First();
-        play.Ship(body.Id);
+        play.Do($"client grab {body.Id}");
+        Assert.EndsWith("(held)", play.Item(body.Id).Rest.Split(':')[0]);
+        play.Do("client drop ship");
+        var host = play.Item(body.Id);
+        Assert.StartsWith(" (in the ship)", host.Rest);
+        Assert.Equal(host, Play.Things(Play.Client(play.Do("client look"))).Single(t => t.Id == body.Id));
         play.Do("leave");
         play.Do("land Gordion");
-        play.Do("join");
-        play.Do($"grab {body.Id}");
-        play.Do("desk");
+        play.Do($"client grab {body.Id}");
+        play.Do("client desk");
         var sold = play.Do("sell");
+        Assert.Contains($"Body ${body.Value}", Play.Host(sold));
         var letter = Play.Screen(Play.Host(sold)).Single();
         Assert.Contains("- Their ", letter);
         Assert.Equal(letter, Play.Screen(Play.Client(sold)).Single());

@@ -1,7 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects: the network manager, spawned objects with ids and
 // owners, and named messages as bytes. What crosses to another player's game goes out through
 // its Outbox and comes in through Receive; a message to a client that isn't there is dropped. A spawn
-// or despawn on the server reaches every client, and so do the calls the game makes on them.
+// or despawn on the server reaches every client, and so do the calls the game makes on them; a
+// client's calls to the server go the other way.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -87,6 +88,12 @@ namespace Unity.Netcode
         /// <summary>What each call does on a client, by name.</summary>
         public readonly Dictionary<string, Action<Newtonsoft.Json.Linq.JArray>> Rpcs = new();
 
+        /// <summary>On a client: runs the named call on the server, as this client.</summary>
+        public void ServerRpc(string name, params object[] args) => Send(ServerClientId, "srv:" + name, Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(args)));
+
+        /// <summary>What each call from a client does on the server, by name, given the client's id.</summary>
+        public readonly Dictionary<string, Action<ulong, Newtonsoft.Json.Linq.JArray>> ServerRpcs = new();
+
         internal void SendSpawn(NetworkObject o, ulong? to = null)
         {
             var t = o.transform;
@@ -98,8 +105,9 @@ namespace Unity.Netcode
         public void Receive(ulong from, string kind, byte[] bytes)
         {
             if (kind.StartsWith("msg:")) { CustomMessagingManager.Deliver(kind[4..], from, bytes); return; }
-            if (!kind.StartsWith("rpc:") || IsServer) return;
             var args = Newtonsoft.Json.Linq.JArray.Parse(Encoding.UTF8.GetString(bytes));
+            if (kind.StartsWith("srv:") && IsServer && ServerRpcs.TryGetValue(kind[4..], out var call)) call(from, args);
+            if (!kind.StartsWith("rpc:") || IsServer) return;
             switch (kind[4..])
             {
                 case "spawn": Spawned(args); break;
