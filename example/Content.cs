@@ -176,6 +176,12 @@ public static class Content
         var rend = Moon("85 Rend", "Level5Rend", "A", 2.07f, (masked, 30), (nutcracker, 40), (jester, 25), (spring, 30), (girl, 15), (bug, 20), (flowerman, 10));
         rend.OutsideEnemies = new() { new(dog, 30), new(wolf, 10) };
         rend.DaytimeEnemies = new() { new(manticoil, 10) };
+        var vow = Moon("56 Vow", "Level3Vow", "C", 1.81f, (bug, 40), (spring, 20), (crawler, 25), (flowerman, 15), (girl, 10), (blob, 10));
+        vow.OutsideEnemies = new() { new(giant, 30), new(dog, 10), new(wolf, 10) };
+        vow.DaytimeEnemies = new() { new(manticoil, 40), new(bees, 20) };
+        var march = Moon("61 March", "Level4March", "B", 2f, (bug, 30), (crawler, 30), (spring, 20), (puffer, 15), (nutcracker, 10), (flowerman, 10));
+        march.OutsideEnemies = new() { new(giant, 30), new(dog, 20) };
+        march.DaytimeEnemies = new() { new(manticoil, 30), new(bees, 30) };
         var titan = Moon("8 Titan", "Level8Titan", "S+", 2.96f, (masked, 25), (jester, 30), (nutcracker, 30), (clay, 15), (girl, 20), (spring, 25), (blob, 10), (crawler, 20));
         titan.OutsideEnemies = new() { new(giant, 40), new(radmech, 20), new(dog, 20), new(feiopar, 10) };
         titan.Enemies.Add(new(bloom, 10));
@@ -183,7 +189,7 @@ public static class Content
         titan.DaytimeEnemies = new() { new(bees, 10) };
         var company = Moon("71 Gordion", "CompanyBuilding", "Safe", 1f);
         company.spawnEnemiesAndScrap = false;
-        foreach (var l in new[] { exp, rend, titan, company }) { l.maxEnemyPowerCount = l == titan ? 20 : l == rend ? 10 : 6; l.minScrap = 10; l.maxScrap = 18; }
+        foreach (var l in new[] { exp, rend, titan, company, vow, march }) { l.maxEnemyPowerCount = l == titan ? 20 : l == rend ? 10 : 6; l.minScrap = 10; l.maxScrap = 18; }
 
         // Gear from the store, the extras, moon scrap and the rest.
         Items.Clear();
@@ -222,7 +228,7 @@ public static class Content
         body.weight = 1.6f;
         body.grabAnim = "HoldLung";
         body.dropSFX = new AudioClip { name = "Body drop" };
-        foreach (var l in new[] { exp, rend, titan })
+        foreach (var l in new[] { exp, rend, titan, vow, march })
             l.spawnableScrap = scrap.Concat(new[] { smelly }).Select((s, i) => new SpawnableItemWithRarity { spawnableItem = s, rarity = 10 + 7 * i % 30 }).ToList();
 
         // The scene itself.
@@ -232,7 +238,7 @@ public static class Content
         rm.timeScript = systems.AddComponent<TimeOfDay>();
         rm.dungeonGenerator = systems.AddComponent<DunGen.RuntimeDungeon>();
         rm.spawnedScrapContainer = new GameObject("Environment").transform;
-        sor.levels = new[] { exp, rend, titan, company };
+        sor.levels = new[] { exp, rend, titan, company, vow, march };
         sor.overrideRandomSeed = true;
         sor.overrideSeedNumber = seed;
         sor.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
@@ -293,7 +299,7 @@ public static class Content
         terminal.terminalNodes.allKeywords = new[]
         {
             Word("help", ">MOONS\nTo see the list of moons the autopilot can route to.\n\n>STORE\nTo see the company store's selection of useful items.\n\n>BESTIARY\nTo see the list of wildlife on record.\n\n>STORAGE\nTo access objects placed into storage.\n\n>OTHER\nTo see the list of other commands\n\n[numberOfItemsOnRoute]\n"),
-            Word("moons", "Welcome to the exomoons catalogue.\n\n* The Company building   //   Buying at 100%.\n\n* Experimentation\n* Rend\n* Titan\n\n"),
+            Word("moons", "Welcome to the exomoons catalogue.\n\n* The Company building   //   Buying at 100%.\n\n* Experimentation\n* Vow\n* March\n* Rend\n* Titan\n\n"),
             Word("store", "Welcome to the Company store.\n\n" + string.Join("\n", store.Select(i => $"* {i.itemName}  //  Price: ${i.creditsWorth}")) + "\n\n"),
         };
 

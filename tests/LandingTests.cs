@@ -15,7 +15,7 @@ public class LandingTests
         var cfg = File.ReadAllText(Play.ConfigPath(play.Dir));
         Assert.Contains("## The most bodies on one moon, in the largest interiors. 0 = none.\n# Setting type: Int32\n# Default value: 16\n# Acceptable value range: From 0 to 64\nMaxBodies = 16", cfg);
         Assert.Contains("# Acceptable values: Blacklist, Whitelist\nListMode = Blacklist", cfg);
-        Assert.Equal(80, cfg.Split('\n').Count(l => l.StartsWith("# Setting type")));
+        Assert.Equal(84, cfg.Split('\n').Count(l => l.StartsWith("# Setting type")));
 
         // Out of range comes back clamped on the next start, and an enum is read by name.
         Play.Settings(play.Dir, "Bodies.MaxBodies = 500\nGear.ListMode = Whitelist");
