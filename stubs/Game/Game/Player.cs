@@ -22,9 +22,9 @@ namespace GameNetcodeStuff
         public float grabDistance = 3;
         public int grabbableObjectsMask = 1 << 6 | 1 << 8 | 1 << 11;
 
-        private void Awake()
+        /// <summary>What a player does, carried for every player of this game; once, with the round.</summary>
+        internal static void CarryActions(NetworkManager nm)
         {
-            var nm = NetworkManager.Singleton;
             Carry(nm, "moved", (p, a) =>
             {
                 p.TeleportPlayer(new Vector3((float)a[0], (float)a[1], (float)a[2]));
@@ -65,8 +65,9 @@ namespace GameNetcodeStuff
         /// <summary>Where this game's player is, and whether in the ship or the building, whenever it changes.</summary>
         private void Update()
         {
+            if (this != StartOfRound.Instance?.localPlayerController) return;
             var now = (transform.position, isInElevator, isInHangarShipRoom, isInsideFactory);
-            if (this != StartOfRound.Instance?.localPlayerController || now == told) return;
+            if (now == told) return;
             told = now;
             Tell("moved", now.position.x, now.position.y, now.position.z, isInElevator, isInHangarShipRoom, isInsideFactory);
         }
@@ -113,7 +114,7 @@ namespace GameNetcodeStuff
         // Let go at this point under the parent, in or out of the ship.
         void LetGo(GrabbableObject g, Transform parent, Vector3 at, bool inShipRoom, bool inElevator)
         {
-            if (currentlyHeldObjectServer == g) currentlyHeldObjectServer = null;
+            currentlyHeldObjectServer = null;
             g.isHeld = false;
             g.isPocketed = false;
             g.DiscardItem();

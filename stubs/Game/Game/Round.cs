@@ -412,6 +412,7 @@ public class StartOfRound : NetworkBehaviour
         var nm = NetworkManager.Singleton;
         nm.Rpcs["land"] = a => { ChangeLevelServerRpc((int)a[0], 0); StartCoroutine(Land((int)a[1])); };
         nm.Rpcs["leave"] = a => EndGameServerRpc(0);
+        PlayerControllerB.CarryActions(nm);
         nm.OnClientConnectedCallback += id => { if (!inShipPhase) nm.ClientRpc("land", id, currentLevelID, randomMapSeed); };
     }
 

@@ -106,7 +106,7 @@ namespace Unity.Netcode
         {
             if (kind.StartsWith("msg:")) { CustomMessagingManager.Deliver(kind[4..], from, bytes); return; }
             var args = Newtonsoft.Json.Linq.JArray.Parse(Encoding.UTF8.GetString(bytes));
-            if (kind.StartsWith("srv:") && IsServer && ServerRpcs.TryGetValue(kind[4..], out var call)) call(from, args);
+            if (kind.StartsWith("srv:")) { if (IsServer && ServerRpcs.TryGetValue(kind[4..], out var call)) call(from, args); return; }
             if (!kind.StartsWith("rpc:") || IsServer) return;
             switch (kind[4..])
             {
