@@ -129,16 +129,16 @@ internal class CrewNote : PhysicsProp
         col.center = new Vector3(0f, 0.05f, 0f);
         col.size = new Vector3(0.35f, 0.12f, 0.45f);
 
-        // A bit of paper: the quad primitive's mesh, so no asset bundle is needed.
-        var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
+        // A bit of paper: the cube primitive's mesh, flattened, so no asset bundle is needed.
+        var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
         var sheet = new GameObject("Sheet");
         sheet.transform.SetParent(prefab.transform, false);
         sheet.transform.localScale = new Vector3(0.20f, 0.004f, 0.28f); // 8 x 11 inches
         sheet.layer = prefab.layer;
-        sheet.AddComponent<MeshFilter>().sharedMesh = quad.GetComponent<MeshFilter>().sharedMesh;
+        sheet.AddComponent<MeshFilter>().sharedMesh = cube.GetComponent<MeshFilter>().sharedMesh;
         var paint = sheet.AddComponent<MeshRenderer>();
         // The primitive only lends its built-in mesh and is destroyed right away.
-        Object.DestroyImmediate(quad);
+        Object.DestroyImmediate(cube);
 
         var scanNode = new GameObject("ScanNode");
         scanNode.transform.SetParent(prefab.transform, false);

@@ -283,7 +283,7 @@ internal static class Spawner
             float unit = prices.TryGetValue(key, out float sold) ? sold
                 : rnd.TryGetValue(it.itemName, out int rck) && rck > 0 ? rck
                 : it.creditsWorth > 0 ? it.creditsWorth
-                : (it.minValue + it.maxValue) / 2f * RoundManager.Instance.scrapValueMultiplier * 100f;
+                : (it.minValue + it.maxValue) / 2f * RoundManager.Instance.scrapValueMultiplier;
             if (unit <= 0 && missing.TryGetValue(key, out float h)) unit = h;
             if (unit <= 0)
                 Plugin.Log.LogWarning($"{it.itemName} has no price or value, so it can't be found. Add one to MissingPrices, like {it.itemName}=60");

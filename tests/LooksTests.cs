@@ -23,9 +23,10 @@ public class LooksTests
         var rend = Bodies("Rend", "Looks.PlainChance = 0\nLooks.OtherDeaths = 0\nLooks.DeathsByMonster = Girl=HeadBurst; Jester=Burnt");
         Assert.NotEmpty(rend);
         Assert.All(rend, b => Assert.Contains(b.Kind, new[] { "HeadBurst", "Burnt" }));
-        // Neither monster is on Experimentation, so there every body is plain, unless the monsters don't matter.
+        // Neither monster is on Experimentation, so there every body is plain, unless the monsters don't matter:
+        // then every kind is drawn alike.
         Assert.All(Bodies("Experimentation", "Looks.PlainChance = 0\nLooks.OtherDeaths = 0\nLooks.DeathsByMonster = Girl=HeadBurst"), b => Assert.Equal("plain", b.Kind));
-        Assert.True(Bodies("Experimentation", "Looks.PlainChance = 0\nLooks.MatchMonsters = false").Select(b => b.Kind).Distinct().Count() > 2);
+        Assert.Contains("Spring Variant 1, PlayerRagdollElectrocuted Variant 1, ", new Play("Looks.MatchMonsters = false").Do("land Experimentation"));
         Assert.All(Bodies("Rend", "Looks.CausesOfDeath = false"), b => Assert.Equal("plain", b.Kind));
     }
 
@@ -62,6 +63,8 @@ public class LooksTests
         var table = new Play("Gear.Prices = Shovel=250\nGear.MissingPrices = Ammo=500").Do("land Rend");
         Assert.Contains("Shovel $250 = 4", table);
         Assert.Contains("Ammo $500 = 2", table);
+        // With no price, the scrap value it spawns with: (30 + 90) / 2 at 0.4 is $24.
+        Assert.Contains("Shotgun $24 = 41", table);
 
         var black = Gear(Land("Titan", Plenty + "Gear.List = walkie-talkie; flashlight\nGear.MaxCopies = 1", out _));
         Assert.DoesNotContain("Walkie-talkie", black);

@@ -67,7 +67,7 @@ public class ModsTests
         var unlocked = Landed("CompanyRnD", Plenty).Look();
         Assert.DoesNotContain(unlocked, t => t.Name is "Scare Horn" or "Arc Rifle" or "Freeze Ray");
         Assert.Contains(unlocked, t => t.Name == "Shotgun");
-        Assert.Contains("Shotgun $2400 = 1", System.IO.File.ReadAllText(System.IO.Path.Combine(Landed("CompanyRnD", Plenty + "Gear.CompanyRnDGear = None").Dir, "BepInEx", "LogOutput.log")));
+        Assert.Contains("Shotgun $24 = 41", System.IO.File.ReadAllText(System.IO.Path.Combine(Landed("CompanyRnD", Plenty + "Gear.CompanyRnDGear = None").Dir, "BepInEx", "LogOutput.log")));
     }
 
     static Play.Thing Whole(Play p) => p.Bodies().First(b => b.Kind is "plain" or "Burnt" or "Scratched" or "Electrocuted");

@@ -15,11 +15,17 @@ public class SelfTestTests
         using var p = Process.Start(run);
         p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(300_000));
-        return File.ReadAllLines(Path.Combine(dir, "BepInEx", "CrewExpendable-selftest.txt"))[0];
+        return File.ReadAllText(Path.Combine(dir, "BepInEx", "CrewExpendable-selftest.txt"));
     }
 
     [Fact]
-    public void PassesAlone() => Assert.StartsWith("ALL PASSED", Report(""));
+    public void PassesAlone()
+    {
+        var report = Report("");
+        Assert.StartsWith("ALL PASSED", report);
+        // A letter lies flat: 20 cm across, 28 cm along.
+        Assert.Contains("its size is (0.20, 0.00, 0.28)", report);
+    }
 
     [Fact]
     public void PassesWithEveryOtherMod() => Assert.StartsWith("ALL PASSED",

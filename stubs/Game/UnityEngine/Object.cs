@@ -278,7 +278,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new(Vector3.zero, type == PrimitiveType.Quad ? new Vector3(1, 1, 0) : Vector3.one) };
             go.AddComponent<MeshRenderer>();
             go.AddComponent<BoxCollider>();
             return go;
