@@ -2,16 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
 using System.Text;
-using GameNetcodeStuff;
 using HarmonyLib;
 using Newtonsoft.Json;
-using TMPro;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using Object = UnityEngine.Object;
 using Random = System.Random;
 
 namespace CrewExpendable;

@@ -1,4 +1,3 @@
-using System;
 using BepInEx.Configuration;
 
 // Every number the user can change, with a description for BepInEx.

@@ -1,9 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using GameNetcodeStuff;
-using HarmonyLib;
 using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;

@@ -2,7 +2,6 @@ namespace CrewExpendable;
 
 using System.Collections.Generic;
 using System.Linq;
-using Newtonsoft.Json;
 
 /// <summary>
 /// What the notes, the letters, and the warnings say, picked so that they fit the day: this

@@ -1,6 +1,4 @@
 using HarmonyLib;
-using LethalLib.Modules;
-using UnityEngine;
 
 namespace CrewExpendable;
 

@@ -3,16 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using BepInEx;
-using GameNetcodeStuff;
 using HarmonyLib;
-using LethalLib.Modules;
 using Newtonsoft.Json;
-using TMPro;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace CrewExpendable;

@@ -5,9 +5,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using UnityEngine;
-using GameNetcodeStuff;
 using Unity.Netcode;
-using CrewExpendable;
 using HarmonyLib;
 
 namespace CrewExpendable;
