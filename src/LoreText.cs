@@ -31,7 +31,7 @@ internal class LoreText
     }
 
     /// <summary>A note by its key, or nothing when the key is 0 or no note has it.</summary>
-    public LoreText.Note ByKey(int key)
+    public Note ByKey(int key)
     {
         if (key == 0) return null;
         return Notes.FirstOrDefault(note => Key(note.Id) == key);
@@ -42,8 +42,8 @@ internal class LoreText
     /// twice as likely. 'used' holds what's handed out so far, so no two bodies say the same
     /// until every fitting line has been used; then they start over.
     /// </summary>
-    public LoreText.Note PickNote(System.Random rng, LoreText.Place p,
-                                  System.Func<string, bool> basis, System.Collections.Generic.HashSet<string> used)
+    public Note PickNote(System.Random rng, Place p,
+                         System.Func<string, bool> basis, HashSet<string> used)
     {
         var fits = this.Notes.Where(n => basis(n.Basis) && Fits(n, p)).ToList();
         var left = fits.Where(n => !used.Contains(n.Id)).ToList();
@@ -51,7 +51,7 @@ internal class LoreText
         // Weight 6 for rarity 1 or below, 3 for rarity 2, 1 for anything rarer, doubled when the
         // line names a moon, scrap or monster. A Body ask alone does not double it. A rarity-2
         // moon line weighs 6, the same as a plain common line.
-        int Weight(LoreText.Note n) => (n.Rarity <= 1 ? 6 : n.Rarity == 2 ? 3 : 1) * (n.Moon != null || n.Scrap != null || n.Monster != null ? 2 : 1);
+        int Weight(Note n) => (n.Rarity <= 1 ? 6 : n.Rarity == 2 ? 3 : 1) * (n.Moon != null || n.Scrap != null || n.Monster != null ? 2 : 1);
 
         // Only this place's fitting ids are cleared from 'used', so ids handed out for other
         // places stay marked.
@@ -83,7 +83,7 @@ internal class LoreText
     internal static int er(float v) => (int)System.Math.Round(System.Math.Abs(v) / 5f) * 5;
     public static string Where(float ahead, float right, float up)
     {
-        var parts = new System.Collections.Generic.List<string>();
+        var parts = new List<string>();
         if (er(ahead) > 0) parts.Add($"{er(ahead)} m {(ahead > 0 ? "ahead" : "back behind you")}");
         if (er(right) > 0) parts.Add($"{er(right)} m to the {(right > 0 ? "right" : "left")}");
         if (System.Math.Abs(up) >= 2.5f) parts.Add($"{er(up)} m {(up > 0 ? "up" : "down")}");
@@ -103,8 +103,8 @@ internal class LoreText
     /// </summary>
     public class LetterSet
     {
-        public System.Collections.Generic.List<string> Plain = new();
-        public System.Collections.Generic.List<LoreText.Letter> Lore = new();
+        public List<string> Plain = new();
+        public List<Letter> Lore = new();
     }
 
     /// <summary>
@@ -115,19 +115,19 @@ internal class LoreText
     {
         public string Moon;
         public bool Fresh;
-        public System.Collections.Generic.HashSet<string> Scrap = new();
-        public System.Collections.Generic.HashSet<string> Monsters = new();
+        public HashSet<string> Scrap = new();
+        public HashSet<string> Monsters = new();
     }
 
-    public System.Collections.Generic.List<Note> Notes = new();
+    public List<Note> Notes = new();
     public LetterSet Letters = new();
-    public System.Collections.Generic.List<string> Relations = new();
-    public System.Collections.Generic.List<string> ScrapHints = new();
-    public System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>> Warnings = new();
-    public System.Collections.Generic.List<string> AnyWarning = new();
+    public List<string> Relations = new();
+    public List<string> ScrapHints = new();
+    public Dictionary<string, List<string>> Warnings = new();
+    public List<string> AnyWarning = new();
 
     /// <summary>A line fits when everything it asks for is there - no asks, it fits any day.</summary>
-    public static bool Fits(LoreText.Note n, LoreText.Place p) =>
+    public static bool Fits(Note n, Place p) =>
         (n.Moon == null || n.Moon == p.Moon)
         && (n.Scrap == null || p.Scrap.Contains(n.Scrap))
         && (n.Monster == null || p.Monsters.Contains(n.Monster))
@@ -138,12 +138,12 @@ internal class LoreText
     /// chance 'loreChance', if any lore letter fits 'basis', else a plain one. Both pools are
     /// shuffled first and only repeat once they run out.
     /// </summary>
-    public System.Collections.Generic.List<string> PickLetters(System.Random rng,
+    public List<string> PickLetters(System.Random rng,
         int count, double loreChance, System.Func<string, bool> basis)
     {
         var plain = Shuffle(rng, Letters.Plain);
         var lore = Shuffle(rng, this.Letters.Lore.Where(l => basis(l.Basis)).Select(l => l.Text));
-        var letters = new System.Collections.Generic.List<string>();
+        var letters = new List<string>();
         int i = 0, b = 0;
         for (int n = 0; n < count; n++)
         {

@@ -14,7 +14,7 @@ internal static class Moons
         public BepInEx.Configuration.ConfigEntry<float> Amount;
         public BepInEx.Configuration.ConfigEntry<int> Most;
     }
-    private static readonly System.Collections.Generic.Dictionary<string, Own> own = new();
+    private static readonly Dictionary<string, Own> own = new();
 
     public static void AddSettings()
     {

@@ -7,7 +7,7 @@ using UnityEngine;
 /// <summary>
 /// The dead left behind: bodies, notes and letters, with what they say true about the day.
 /// </summary>
-[BepInPlugin(Guid, "Crew Expendable", Version)]
+[BepInPlugin(Guid, Name, Version)]
 [BepInDependency("evaisa.lethallib", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("me.swipez.melonloader.morecompany", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("solnebex.suittailor", BepInDependency.DependencyFlags.SoftDependency)]

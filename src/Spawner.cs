@@ -36,7 +36,7 @@ internal static class Spawner
         var rm = RoundManager.Instance;
         // Seeded from the map seed, so the same map seed gives the same rolls and the same
         // placement.
-        var rng = new System.Random(StartOfRound.Instance.randomMapSeed ^ unchecked((int)0x43524557));
+        var rng = new System.Random(StartOfRound.Instance.randomMapSeed ^ 0x43524557);
 
         var nodes = (rm.insideAINodes ?? new GameObject[0]).Where(n => n != null)
             .Select(n => n.transform.position).ToList();
@@ -236,7 +236,7 @@ internal static class Spawner
         return spots.Last(s => s.Weight > 0);
     }
 
-    internal static readonly System.Collections.Generic.Dictionary<string, Item> Chosen = new System.Collections.Generic.Dictionary<string, Item>();
+    internal static readonly Dictionary<string, Item> Chosen = new Dictionary<string, Item>();
 
     public static GearTable Table()
     {
@@ -257,7 +257,7 @@ internal static class Spawner
         return table;
     }
 
-    static System.Collections.Generic.IEnumerable<(Item, float)> Found()
+    static IEnumerable<(Item, float)> Found()
     {
         var c = Plugin.C;
         var all = StartOfRound.Instance.allItemsList.itemsList;

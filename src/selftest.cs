@@ -626,8 +626,8 @@ internal static class SelfTest {
         // changes the look.
         Func<string> right = () => up.Right
             ? (m.mimickingPlayer != null ? "still copying a player"
-               : CrewExpendable.Cosmetics.Worn(m.gameObject) == (look.Cosmetics?.Count ?? 0) ? null
-               : $"{CrewExpendable.Cosmetics.Worn(m.gameObject)} cosmetics")
+               : Cosmetics.Worn(m.gameObject) == (look.Cosmetics?.Count ?? 0) ? null
+               : $"{Cosmetics.Worn(m.gameObject)} cosmetics")
             : "wrong suit";
         Check("raising: it looks like the body did", right);
         Check("raising: it can be seen, and knows it's inside", () =>
@@ -736,7 +736,7 @@ internal static class SelfTest {
             Check("with Mirage: the player and suit it chose are left alone", () =>
                 m.mimickingPlayer != player ? "the player was changed"
                 : m.rendererLOD0.sharedMaterial != suit ? "the suit was changed"
-                : CrewExpendable.Cosmetics.Worn(m.gameObject) > 0 ? "it was given cosmetics"
+                : Cosmetics.Worn(m.gameObject) > 0 ? "it was given cosmetics"
                 : m.GetComponent<RaisedLook>().Look != null ? "it has the body's look" : null);
             m.NetworkObject.Despawn();
         }
@@ -897,8 +897,8 @@ internal static class SelfTest {
                     r.sharedMaterial != null && r.sharedMaterial.mainTexture == want.mainTexture && r.sharedMaterial.name.StartsWith(want.name))
                 ? null : m.rendererLOD0.sharedMaterial?.name ?? "none");
         Check("Mirage: the same cosmetics as any other mimic", () =>
-            CrewExpendable.Cosmetics.Worn(m.gameObject) == CrewExpendable.Cosmetics.Worn(by.gameObject) && m.GetComponent<RaisedLook>().Look == null
-                ? null : $"{CrewExpendable.Cosmetics.Worn(m.gameObject)}, others have {CrewExpendable.Cosmetics.Worn(by.gameObject)}");
+            Cosmetics.Worn(m.gameObject) == Cosmetics.Worn(by.gameObject) && m.GetComponent<RaisedLook>().Look == null
+                ? null : $"{Cosmetics.Worn(m.gameObject)}, others have {Cosmetics.Worn(by.gameObject)}");
         Check("Mirage: it can be seen, and knows it's inside", () =>
             !m.enemyEnabled || !m.rendererLOD0.enabled ? "invisible" : m.isOutside ? "thinks it's outside" : null);
         Check("Mirage: doesn't use up the moon's monster limit", () =>
@@ -956,8 +956,8 @@ internal static class SelfTest {
         Check("Mirage settings: LooksFrom CrewExpendable keeps the body's own look", () =>
             second != null && wasLook != null && own.Right && own.Look.Suit == wasLook.Suit && own.Look.Tailor == wasLook.Tailor
                 && second.mimickingPlayer == null
-                && CrewExpendable.Cosmetics.Worn(second.gameObject) == (wasLook.Cosmetics?.Count ?? 0)
-                ? null : second == null ? "none has its own look" : $"right {own.Right}, copying {(second.mimickingPlayer == null ? "nobody" : "a player")}, {CrewExpendable.Cosmetics.Worn(second.gameObject)} cosmetics");
+                && Cosmetics.Worn(second.gameObject) == (wasLook.Cosmetics?.Count ?? 0)
+                ? null : second == null ? "none has its own look" : $"right {own.Right}, copying {(second.mimickingPlayer == null ? "nobody" : "a player")}, {Cosmetics.Worn(second.gameObject)} cosmetics");
         Check("Mirage settings: Voices off stops only raised bodies' voices", () =>
             second != null && Mirage.Copier(second) != null && Voice(second) == null && Voice(by) != null
                 ? null : $"raised: {(Voice(second) == null ? "silent" : "can talk")}, the other mimic: {(Voice(by) == null ? "silent" : "can talk")}");
@@ -996,7 +996,7 @@ internal static class SelfTest {
         sor.allowLocalPlayerDeath = false;
         Note($"{BepInEx.Bootstrap.Chainloader.PluginInfos.Count} plugins, {sor.allItemsList.itemsList.Count} items, {sor.levels.Length} moons");
 
-        var rows = CrewExpendable.Spawner.Table().Rows;
+        var rows = Spawner.Table().Rows;
         // Names are split on ';', trimmed, and blanks dropped. For example, "Bomb; ;Nailgun;"
         // gives Bomb and Nailgun.
         var extra = c.Extra.Value.Split(';').Select(n => n.Trim()).Where(n => n != "").ToList();
@@ -1007,7 +1007,7 @@ internal static class SelfTest {
             if (row == null) { missing.Add(name); continue; }
             there.Add(row.Name);
             // Chosen is keyed by the normalised name.
-            var item = CrewExpendable.Spawner.Chosen[GearTable.Norm(name)];
+            var item = Spawner.Chosen[GearTable.Norm(name)];
             Note($"extra item: {row.Name} ${row.Price:0} = {row.Tickets}, {item.spawnPrefab.GetComponent<GrabbableObject>()?.GetType().FullName}");
         }
         // Why a name isn't in the table, when it isn't: every item the game has
@@ -1020,7 +1020,7 @@ internal static class SelfTest {
         Check("pack: every extra item is there", () =>
             missing.Count == 0 ? null : $"missing: {string.Join(", ", missing)}");
         Check("pack: the Bomb is the one that can be used", () =>
-            CrewExpendable.Spawner.Chosen.TryGetValue("bomb", out var bomb)
+            Spawner.Chosen.TryGetValue("bomb", out var bomb)
             && bomb.spawnPrefab.GetComponent<GrabbableObject>().GetType() != typeof(PhysicsProp) ? null : "it isn't");
 
         // And that they work. Placed one at a time, the heavy guns picked up and
@@ -1044,10 +1044,10 @@ internal static class SelfTest {
             var had = new HashSet<GrabbableObject>(UnityEngine.Object.FindObjectsOfType<GrabbableObject>());
             problems.Clear();
             Application.logMessageReceived += listen;
-            bool ok = CrewExpendable.Spawner.TestGear(name, at);
+            bool ok = Spawner.TestGear(name, at);
             yield return new WaitForSecondsRealtime(1.5f);
             var made = UnityEngine.Object.FindObjectsOfType<GrabbableObject>()
-                .FirstOrDefault(g => !had.Contains(g) && g.itemProperties == CrewExpendable.Spawner.Chosen[GearTable.Norm(name)]);
+                .FirstOrDefault(g => !had.Contains(g) && g.itemProperties == Spawner.Chosen[GearTable.Norm(name)]);
             if (!ok || made == null || !made.IsSpawned) bad.Add($"{name} wasn't placed");
             else if (problems.Count > 0) bad.Add($"{name}: {problems[0]}");
             if (made != null && guns.Contains(GearTable.Norm(name))) {
@@ -1397,7 +1397,7 @@ internal static class SelfTest {
                 ? null : $"{before} -> {unlocked.Count}");
 
         // Into the table, at its price.
-        var rows = CrewExpendable.Spawner.Table().Rows;
+        var rows = Spawner.Table().Rows;
         Check("Company R&D: unlocked gear is in the table at its price", () =>
             rows.Any(r => r.Name == "Scare Horn" && r.Price == unlocked["Scare Horn"])
             && rows.Any(r => r.Name == "Arc Rifle" && r.Price == unlocked["Arc Rifle"])
@@ -1418,24 +1418,24 @@ internal static class SelfTest {
                 .Select(g => g.Key).FirstOrDefault());
         // And the shotgun in the table has its price from there.
         Check("Company R&D: the shotgun uses its price there", () =>
-            CrewExpendable.Spawner.Table().Rows.First(r => r.Name == "Shotgun").Price == everything["Shotgun"]
-                ? null : $"${CrewExpendable.Spawner.Table().Rows.First(r => r.Name == "Shotgun").Price}, not ${everything["Shotgun"]}");
+            Spawner.Table().Rows.First(r => r.Name == "Shotgun").Price == everything["Shotgun"]
+                ? null : $"${Spawner.Table().Rows.First(r => r.Name == "Shotgun").Price}, not ${everything["Shotgun"]}");
 
         // None: takes it back out, whatever the list says.
         c.RnDGear.Value = RnDGear.None;
         Check("Company R&D: None leaves it all out", () =>
-            CrewExpendable.Spawner.Table().Rows.Any(r => r.Name == "Scare Horn" || r.Name == "Arc Rifle") ? "some is still there" : null);
+            Spawner.Table().Rows.Any(r => r.Name == "Scare Horn" || r.Name == "Arc Rifle") ? "some is still there" : null);
         c.RnDGear.Value = RnDGear.Unlocked;
         // Table is rebuilt so the rest of the run uses the Unlocked setting again.
-        CrewExpendable.Spawner.Table();            // and back, for the rest of the run
+        Spawner.Table();            // and back, for the rest of the run
 
         // Each of its gear is placeable, and a battery gun keeps the charge it was given.
         var at = RoundManager.Instance.insideAINodes[0].transform.position;
         var had = new HashSet<GrabbableObject>(UnityEngine.Object.FindObjectsOfType<GrabbableObject>());
         // The single & evaluates both calls, so the Arc Rifle is placed even when the Scare Horn
         // fails.
-        bool placed = CrewExpendable.Spawner.TestGear("Scare Horn", at)
-                    & CrewExpendable.Spawner.TestGear("Arc Rifle", at);
+        bool placed = Spawner.TestGear("Scare Horn", at)
+                    & Spawner.TestGear("Arc Rifle", at);
         yield return new WaitForSecondsRealtime(3f);
         var made = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => !had.Contains(g)).ToList();
         var horn = made.FirstOrDefault(g => g.itemProperties.itemName == "Scare Horn");
@@ -1443,12 +1443,12 @@ internal static class SelfTest {
         Check("Company R&D: its gear can be placed", () =>
             placed && horn != null && gun != null ? null : "it wasn't");
         Check("Company R&D: a battery gun gets the charge it was given", () => {
-            if (gun != null && CrewExpendable.Spawner.Charges.TryGetValue(gun, out var want)
+            if (gun != null && Spawner.Charges.TryGetValue(gun, out var want)
                 && Mathf.Abs(gun.insertedBattery.charge - want) <= 0.011f && want <= c.MaxCharge.Value) return null;
             return $"{gun?.insertedBattery?.charge:P1}";
         });
         Check("Company R&D: gear without real charge is left alone", () =>
-            horn != null && !CrewExpendable.Spawner.Charges.ContainsKey(horn) ? null : "it was given charge");
+            horn != null && !Spawner.Charges.ContainsKey(horn) ? null : "it was given charge");
         foreach (var g in new[] { horn, gun }) if (g != null && g.IsSpawned) g.NetworkObject.Despawn();
     }
 
@@ -1748,7 +1748,7 @@ internal static class SelfTest {
         // The summary goes at the top of the file. ALL PASSED needs at least one pass, so a run
         // that recorded nothing reads "0 FAILED" rather than passing.
         results.Insert(0, $"{(failed == 0 && passed > 0 ? "ALL PASSED" : $"{failed} FAILED")}: " +
-                          $"{passed} passed, {failed} failed  ({DateTime.Now:yyyy-MM-dd HH:mm:ss}, Crew Expendable 0.1.1)");
+                          $"{passed} passed, {failed} failed  ({DateTime.Now:yyyy-MM-dd HH:mm:ss}, {Plugin.Name} {Plugin.Version})");
         // This overwrites the RUNNING marker written at start-up. A file still holding only that
         // marker means the game stopped before Finish ran.
         File.WriteAllLines(ResultsPath, results);
