@@ -466,8 +466,8 @@ internal class CrewBody : PhysicsProp
         model.name = ItemName;
 
         // It's a body on its own, without the game's body script.
-        foreach (var info2 in model.GetComponentsInChildren<DeadBodyInfo>(true))
-            Object.DestroyImmediate(info2);
+        foreach (var bodyInfo in model.GetComponentsInChildren<DeadBodyInfo>(true))
+            Object.DestroyImmediate(bodyInfo);
 
         // Strip the copy's own scan node, map dot and sounds, and untag the rest.
         foreach (var child in model.GetComponentsInChildren<Transform>(true).ToList())

@@ -102,7 +102,7 @@ internal class CrewNote : PhysicsProp
     /// <summary>
     /// Written once, so every reader sees the same words.
     /// </summary>
-    string text;           // read once, so every reader sees the same words
+    string text;
     string moon;           // where it was found
     int day;               // the in-game day it was found
     int lore;              // the sheet's lore key, 0 for none
@@ -117,9 +117,9 @@ internal class CrewNote : PhysicsProp
     public static void Register()
     {
         var prefab = NetworkPrefabs.CreateNetworkPrefab("CrewExpendable_Note");
-        int props = LayerMask.NameToLayer("Props");
+        int layer = LayerMask.NameToLayer("Props");
         // The layer is set only if the Props layer exists.
-        if (props >= 0) prefab.layer = props;
+        if (layer >= 0) prefab.layer = layer;
         prefab.tag = "PhysicsProp";
         var col = prefab.AddComponent<BoxCollider>();
         col.center = new Vector3(0f, 0.05f, 0f);
@@ -143,13 +143,13 @@ internal class CrewNote : PhysicsProp
         var node = scanNode.AddComponent<BoxCollider>();
         node.isTrigger = true;
         node.size = Vector3.one * 0.4f;
-        var props2 = scanNode.AddComponent<ScanNodeProperties>();
-        props2.headerText = "Letter";
-        props2.subText = "";
-        props2.nodeType = 0;
-        props2.minRange = 1;
-        props2.maxRange = 8;
-        props2.requiresLineOfSight = true;
+        var scan = scanNode.AddComponent<ScanNodeProperties>();
+        scan.headerText = "Letter";
+        scan.subText = "";
+        scan.nodeType = 0;
+        scan.minRange = 1;
+        scan.maxRange = 8;
+        scan.requiresLineOfSight = true;
 
         // Quiet on the pickup, like papers. spatialBlend at 1 makes it a 3D source.
         var audio = prefab.AddComponent<AudioSource>();
@@ -195,10 +195,10 @@ internal class CrewNote : PhysicsProp
     // the first item that has both an icon and a grab sound.
     public static void Borrow()
     {
-        var sou = StartOfRound.Instance;
-        var borrowed = sou?.allItemsList?.itemsList?.FirstOrDefault(
+        var sor = StartOfRound.Instance;
+        var borrowed = sor?.allItemsList?.itemsList?.FirstOrDefault(
                 i => i != null && GearTable.Norm(i.itemName) == "clipboard")
-            ?? sou?.allItemsList?.itemsList?.FirstOrDefault(i => i != null && i.itemIcon && i.grabSFX);
+            ?? sor?.allItemsList?.itemsList?.FirstOrDefault(i => i != null && i.itemIcon && i.grabSFX);
         if (borrowed != null)
         {
             Item.itemIcon = borrowed.itemIcon;
@@ -209,7 +209,7 @@ internal class CrewNote : PhysicsProp
 
         // A paper colour: take the player ragdoll material's shader and recolour it.
         var paint = Item.spawnPrefab.GetComponentInChildren<MeshRenderer>(true);
-        var linen = sou?.playerRagdolls?.FirstOrDefault()?.GetComponentInChildren<SkinnedMeshRenderer>(true)?.sharedMaterial;
+        var linen = sor?.playerRagdolls?.FirstOrDefault()?.GetComponentInChildren<SkinnedMeshRenderer>(true)?.sharedMaterial;
         // An existing material is kept, so later calls do nothing. Without a ragdoll material
         // nothing is painted.
         if (paint.sharedMaterial || !linen) return;
@@ -273,9 +273,9 @@ internal class CrewNote : PhysicsProp
     public string Read()
     {
         if (text != null) return text;
-        var sou = StartOfRound.Instance;
+        var sor = StartOfRound.Instance;
         // Hints apply only on the landing the note came from, and only while landed.
-        bool hints = Landing == Spawner.Landing && !sou.inShipPhase && sou.shipHasLanded;
+        bool hints = Landing == Spawner.Landing && !sor.inShipPhase && sor.shipHasLanded;
         try
         {
             // Fresh means the body has a Look with zero Flies.

@@ -23,7 +23,7 @@ internal static class Looks
         // All seven draws are made in a fixed order whatever the settings. Cosmetics draw from rng
         // after them, so those draws never shift.
         double flyRoll = rng.NextDouble(), heavyRoll = rng.NextDouble(), pick = rng.NextDouble();
-        double wearer = rng.NextDouble(), designRoll = rng.NextDouble(), designPick = rng.NextDouble();
+        double kindRoll = rng.NextDouble(), designRoll = rng.NextDouble(), designPick = rng.NextDouble();
         double cosmeticRoll = rng.NextDouble();
         // flies first: the seed draw above is the one every client and every concurrent lookup makes the same way.
         look.Flies = flyRoll >= cfg.FliesChance.Value ? 0 : heavyRoll < cfg.HeavyFliesChance.Value ? 2 : 1;
@@ -45,14 +45,14 @@ internal static class Looks
             if (designs.Length > 0) look.Tailor = designs[(int)(designPick * designs.Length)];
         }
 
-        var kinds = StartOfRound.Instance.playerRagdolls; int bodyRoll = GearTable.KindInSeed(seed);
+        var kinds = StartOfRound.Instance.playerRagdolls; int seededKind = GearTable.KindInSeed(seed);
         var unusual = Unusual();                // the whole body models, past the crewmate at 0
         // A kind carried in the seed wins if it's 0 or one of the unusual models. Otherwise the
-        // wearer roll is rescaled past PlainChance. With PlainChance 0.5, wearer 0.75 and 4
+        // kind roll is rescaled past PlainChance. With PlainChance 0.5, kindRoll 0.75 and 4
         // models, that gives unusual[2].
-        look.Kind = bodyRoll == 0 || unusual.Contains(bodyRoll) ? bodyRoll
-            : unusual.Count == 0 || wearer < cfg.PlainChance.Value ? 0
-            : unusual[(int)((wearer - cfg.PlainChance.Value) / (1 - cfg.PlainChance.Value) * unusual.Count)];
+        look.Kind = seededKind == 0 || unusual.Contains(seededKind) ? seededKind
+            : unusual.Count == 0 || kindRoll < cfg.PlainChance.Value ? 0
+            : unusual[(int)((kindRoll - cfg.PlainChance.Value) / (1 - cfg.PlainChance.Value) * unusual.Count)];
 
         if (cosmeticRoll < cfg.CosmeticsChance.Value)
             look.Cosmetics = Cosmetics.Choose(rng, cfg.MaxCosmetics.Value, !Headless(kinds[look.Kind]));
@@ -127,18 +127,18 @@ internal static class Looks
         if (prefab == null) { Plugin.Log.LogWarning("No fly effect found in this version of the game"); return; }
 
         var part = parts != null && parts.Length > 0 ? parts[0] : model.transform;
-        var f2 = Object.Instantiate(prefab, part.position, Quaternion.identity, part);
-        f2.name = "Flies";
-        var hide = model.GetComponentInChildren<SkinnedMeshRenderer>(true);
-        foreach (var p in f2.GetComponentsInChildren<ParticleSystem>(true))
+        var swarm = Object.Instantiate(prefab, part.position, Quaternion.identity, part);
+        swarm.name = "Flies";
+        var skin = model.GetComponentInChildren<SkinnedMeshRenderer>(true);
+        foreach (var p in swarm.GetComponentsInChildren<ParticleSystem>(true))
         {
             var shape = p.shape;
             // Flies shaped to a mesh are moved onto the body's skinned mesh so they follow its
             // pose.
-            if (hide != null && shape.shapeType == ParticleSystemShapeType.MeshRenderer)
-            { shape.shapeType = ParticleSystemShapeType.SkinnedMeshRenderer; shape.skinnedMeshRenderer = hide; }
+            if (skin != null && shape.shapeType == ParticleSystemShapeType.MeshRenderer)
+            { shape.shapeType = ParticleSystemShapeType.SkinnedMeshRenderer; shape.skinnedMeshRenderer = skin; }
         }
-        var audio = f2.GetComponentInChildren<AudioSource>();
+        var audio = swarm.GetComponentInChildren<AudioSource>();
         // Pitch and volume come from Unity's unseeded random, so they differ between clients.
         if (audio != null) { audio.pitch = UnityEngine.Random.Range(0.9f, 1.5f); audio.volume = UnityEngine.Random.Range(0.5f, 1f); audio.Play(); }
     }

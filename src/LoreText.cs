@@ -80,13 +80,13 @@ internal class LoreText
     }
 
     /// <summary>Says where a place is from the main entrance, to the nearest five metres.</summary>
-    internal static int er(float v) => (int)System.Math.Round(System.Math.Abs(v) / 5f) * 5;
+    internal static int Nearest5(float v) => (int)System.Math.Round(System.Math.Abs(v) / 5f) * 5;
     public static string Where(float ahead, float right, float up)
     {
         var parts = new List<string>();
-        if (er(ahead) > 0) parts.Add($"{er(ahead)} m {(ahead > 0 ? "ahead" : "back behind you")}");
-        if (er(right) > 0) parts.Add($"{er(right)} m to the {(right > 0 ? "right" : "left")}");
-        if (System.Math.Abs(up) >= 2.5f) parts.Add($"{er(up)} m {(up > 0 ? "up" : "down")}");
+        if (Nearest5(ahead) > 0) parts.Add($"{Nearest5(ahead)} m {(ahead > 0 ? "ahead" : "back behind you")}");
+        if (Nearest5(right) > 0) parts.Add($"{Nearest5(right)} m to the {(right > 0 ? "right" : "left")}");
+        if (System.Math.Abs(up) >= 2.5f) parts.Add($"{Nearest5(up)} m {(up > 0 ? "up" : "down")}");
         if (parts.Count == 0) return "it's right by the main entrance";
         return "coming in the main entrance, about " + string.Join(", ", parts);
     }

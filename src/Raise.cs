@@ -90,16 +90,16 @@ namespace CrewExpendable
         private static bool Room(int onTheWay)
         {
             if (!Mirage.LimitsRaising) return true;
-            var our = RoundManager.Instance.SpawnedEnemies.OfType<MaskedPlayerEnemy>().Where(m => m != null && !m.isEnemyDead).ToList();
+            var living = RoundManager.Instance.SpawnedEnemies.OfType<MaskedPlayerEnemy>().Where(m => m != null && !m.isEnemyDead).ToList();
             // With no living masked enemy there is no kind to count against, so there is always
             // room.
-            if (our.Count == 0) return true;
-            var kind = our[0].enemyType;
-            var hides = (RoundManager.Instance.allEnemyVents ?? System.Array.Empty<EnemyVent>())
+            if (living.Count == 0) return true;
+            var kind = living[0].enemyType;
+            var inVents = (RoundManager.Instance.allEnemyVents ?? System.Array.Empty<EnemyVent>())
                 .Count(v => v != null && v.occupied && Mirage.SameKind(v.enemyType, kind));
             // With a limit of 4, two living, one in a vent and one on the way make 2 + 1 + 1 = 4,
             // which is not under 4, so there is no room.
-            return our.Count + hides + onTheWay < Mirage.Limit(kind);
+            return living.Count + inVents + onTheWay < Mirage.Limit(kind);
         }
 
         /// <summary>A mimic that's alive, free and not stunned; a raised one only where raised ones may raise.</summary>

@@ -40,14 +40,14 @@ internal static class Spawner
 
         var nodes = (rm.insideAINodes ?? new GameObject[0]).Where(n => n != null)
             .Select(n => n.transform.position).ToList();
-        int dry = Floor(nodes.Count);
+        int area = Floor(nodes.Count);
 
         var level = StartOfRound.Instance.currentLevel;
-        var (cap, wanted) = Moons.For(level);
-        int target = GearTable.Bodies(rng, dry, c.SmallInterior.Value, c.LargeInterior.Value,
-            cap, c.SizeCurve.Value, c.Spread.Value, wanted);
+        var (cap, factor) = Moons.For(level);
+        int target = GearTable.Bodies(rng, area, c.SmallInterior.Value, c.LargeInterior.Value,
+            cap, c.SizeCurve.Value, c.Spread.Value, factor);
 
-        Plugin.Log.LogInfo($"{StartOfRound.Instance.currentLevel?.PlanetName}: {dry} m2 of floor inside, risk {level.riskLevel}, {wanted:0.##}x the usual number, at most {cap}: {target} bodies wanted");
+        Plugin.Log.LogInfo($"{StartOfRound.Instance.currentLevel?.PlanetName}: {area} m2 of floor inside, risk {level.riskLevel}, {factor:0.##}x the usual number, at most {cap}: {target} bodies wanted");
         // The estimate is logged even when the interior has no AI nodes to place on.
         if (nodes.Count == 0) return;
 
@@ -59,11 +59,11 @@ internal static class Spawner
 
         var spots = Spots(nodes);
         // The list `spots` is edited below and `Remnants` still wants their ones, so keep this.
-        var outside = spots.ToList();
+        var allSpots = spots.ToList();
         var theirs = new List<Vector3>();
         // These are the Remnants bodies that exist before `RemnantsMod.Place`, and only they get
         // gear below.
-        var held = RemnantsMod.Bodies().Select(b => b.NetworkObjectId).ToList();
+        var before = RemnantsMod.Bodies().Select(b => b.NetworkObjectId).ToList();
         Charges.Clear();
 
         var deaths = Moons.Deaths(level);
@@ -107,21 +107,21 @@ internal static class Spawner
 
         RemnantsMod.Place(theirs);
 
-        int hers = 0;
+        int theirsHere = 0;
         foreach (var b in RemnantsMod.Bodies().Where(RemnantsMod.OnMoon))
         {
-            hers++;
-            bool up = NavMesh.SamplePosition(b.transform.position, out var nh, 4f, NavMesh.AllAreas);
-            var at = up ? nh.position : b.transform.position;
+            theirsHere++;
+            bool onMesh = NavMesh.SamplePosition(b.transform.position, out var hit, 4f, NavMesh.AllAreas);
+            var at = onMesh ? hit.position : b.transform.position;
             if (c.RemnantsLetters.Value && rng.NextDouble() < c.NoteChance.Value)
             { CrewNote.Spawn(Beside(rng, at), null, Landing); notes++; }
-            if (gearByTheirs && held.Contains(b.NetworkObjectId))
-                Loot(new Spot { At = at, Far = outside.Count == 0 ? 0.5f
-                    : outside.OrderBy(o => (o.At - at).sqrMagnitude).First().Far });
+            if (gearByTheirs && before.Contains(b.NetworkObjectId))
+                Loot(new Spot { At = at, Far = allSpots.Count == 0 ? 0.5f
+                    : allSpots.OrderBy(o => (o.At - at).sqrMagnitude).First().Far });
         }
 
         if (RemnantsMod.Installed)
-            Plugin.Log.LogInfo($"Remnants (bodies: {c.RemnantsBodies.Value}, gear: {c.RemnantsGear.Value}): {hers} of its bodies here, {theirs.Count} of them where ours would be");
+            Plugin.Log.LogInfo($"Remnants (bodies: {c.RemnantsBodies.Value}, gear: {c.RemnantsGear.Value}): {theirsHere} of its bodies here, {theirs.Count} of them where ours would be");
         Plugin.Log.LogInfo($"Placed {bodies} bodies with {notes} notes and {gear} pieces of gear: " +
             string.Join(", ", copies.OrderBy(k => k.Key).Select(k => $"{k.Key} x{k.Value}")));
 
@@ -280,11 +280,11 @@ internal static class Spawner
             // skipped.
             if (list.Contains(key) != (c.Mode.Value == ListMode.Whitelist)) continue;
             // A configured price, then Company RnD's, then the terminal's, then the scrap value range.
-            float unit = prices.TryGetValue(key, out float sold) ? sold
-                : rnd.TryGetValue(it.itemName, out int rck) && rck > 0 ? rck
+            float unit = prices.TryGetValue(key, out float configured) ? configured
+                : rnd.TryGetValue(it.itemName, out int rndPrice) && rndPrice > 0 ? rndPrice
                 : it.creditsWorth > 0 ? it.creditsWorth
                 : (it.minValue + it.maxValue) / 2f * RoundManager.Instance.scrapValueMultiplier;
-            if (unit <= 0 && missing.TryGetValue(key, out float h)) unit = h;
+            if (unit <= 0 && missing.TryGetValue(key, out float missingPrice)) unit = missingPrice;
             if (unit <= 0)
                 Plugin.Log.LogWarning($"{it.itemName} has no price or value, so it can't be found. Add one to MissingPrices, like {it.itemName}=60");
             else yield return (it, unit);

@@ -643,9 +643,9 @@ internal static class SelfTest {
         yield return new WaitForSecondsRealtime(1f);
         Check("raising: without Mirage, it keeps its look if something changes it", right);
 
-        var milarge = m.GetComponents<Component>()
+        var mirageParts = m.GetComponents<Component>()
             .Where(x => x != null && (x.GetType().Namespace ?? "").StartsWith("Mirage")).Select(x => x.GetType().Name).ToList();
-        Note("Mirage on the raised body: " + (milarge.Count == 0 ? "not installed" : string.Join(", ", milarge)));
+        Note("Mirage on the raised body: " + (mirageParts.Count == 0 ? "not installed" : string.Join(", ", mirageParts)));
 
         if (first != null && first.IsSpawned) first.NetworkObject.Despawn();
         yield return new WaitForSecondsRealtime(0.5f);
@@ -782,7 +782,7 @@ internal static class SelfTest {
         // The spawn count, the power used and the inside cap are saved and reset, so the game
         // could spawn a mimic. They are restored below.
         int kept = type.numberSpawned;
-        float kepttot = rm.currentEnemyPower;
+        float keptPower = rm.currentEnemyPower;
         bool capped = rm.cannotSpawnMoreInsideEnemies;
         type.numberSpawned = 0;
         rm.currentEnemyPower = 0f;
@@ -831,7 +831,7 @@ internal static class SelfTest {
         // The saved state goes back in the same order it was changed.
         foreach (var (v, o, e) in vents) { v.occupied = o; v.enemyType = e; }
         type.numberSpawned = kept;
-        rm.currentEnemyPower = kepttot;
+        rm.currentEnemyPower = keptPower;
         rm.cannotSpawnMoreInsideEnemies = capped;
         c.NotDangerous.Value = banned;
         c.Lore.Value = lore;
@@ -866,7 +866,7 @@ internal static class SelfTest {
         // one.
         Check("Mirage: its limit leaves room for exactly one more", () =>
             living + 1 == type.MaxCount ? null : $"{living} living, limit {type.MaxCount}");
-        float before_power = rm.currentEnemyPower;
+        float powerBefore = rm.currentEnemyPower;
         Raise.NewLanding();
         c.RaiseMax.Value = 10;
         c.RaiseDelay.Value = 1f;
@@ -881,11 +881,11 @@ internal static class SelfTest {
         Hold(m, m.transform.position);
 
         // Which player Mirage chose for it to copy.
-        var milarge = m.GetComponents<Component>().Where(x => x != null && (x.GetType().FullName ?? "").StartsWith("Mirage")).ToList();
-        Note("Mirage on the raised body: " + string.Join(", ", milarge.Select(x => x.GetType().Name)));
-        var mmp = milarge.FirstOrDefault(x => x.GetType().Name == "MimicPlayer");
+        var mirageParts = m.GetComponents<Component>().Where(x => x != null && (x.GetType().FullName ?? "").StartsWith("Mirage")).ToList();
+        Note("Mirage on the raised body: " + string.Join(", ", mirageParts.Select(x => x.GetType().Name)));
+        var copier = mirageParts.FirstOrDefault(x => x.GetType().Name == "MimicPlayer");
         // Read by reflection from Mirage's component, if it has one.
-        object chosen = mmp == null ? null : AccessTools.Field(mmp.GetType(), "mimickingPlayer")?.GetValue(mmp);
+        object chosen = copier == null ? null : AccessTools.Field(copier.GetType(), "mimickingPlayer")?.GetValue(copier);
         Check("Mirage: it chose who the raised body copies, and that's still set", () =>
             chosen as UnityEngine.Object == player && m.mimickingPlayer == player ? null : $"Mirage has {(chosen ?? "nobody")}, the game has {(m.mimickingPlayer == null ? "nobody" : m.mimickingPlayer.playerUsername)}");
 
@@ -902,7 +902,7 @@ internal static class SelfTest {
         Check("Mirage: it can be seen, and knows it's inside", () =>
             !m.enemyEnabled || !m.rendererLOD0.enabled ? "invisible" : m.isOutside ? "thinks it's outside" : null);
         Check("Mirage: doesn't use up the moon's monster limit", () =>
-            Mathf.Approximately(rm.currentEnemyPower, before_power) && m.removedPowerLevel ? null : $"{before_power} -> {rm.currentEnemyPower}");
+            Mathf.Approximately(rm.currentEnemyPower, powerBefore) && m.removedPowerLevel ? null : $"{powerBefore} -> {rm.currentEnemyPower}");
         yield return Picture(m, "raised-mirage.png");
 
         // The letters against the same limit: with a mimic already in a vent, the
@@ -966,17 +966,17 @@ internal static class SelfTest {
         // Back to Mirage's look, and then the rest of the settings.
         c.MirageLook.Value = LookFrom.Mirage;
         c.MirageVoices.Value = true;
-        int so = Raise.Count;
+        int soFar = Raise.Count;
         player.TeleportPlayer(three.Middle + new Vector3(1.5f, 0, 1.5f), false);
         Hold(by, rm.GetNavMeshPosition(three.Middle, default, 5, -1));
         c.MirageLimit.Value = false;               // Mirage's number no longer counts
         c.MirageRaise.Value = false;
         yield return new WaitForSecondsRealtime(5f);
-        Check("Mirage settings: RaiseBodies off raises none", () => Raise.Count != so ? $"{Raise.Count - so} raised" : null);
+        Check("Mirage settings: RaiseBodies off raises none", () => Raise.Count != soFar ? $"{Raise.Count - soFar} raised" : null);
         c.MirageRaise.Value = true;
-        yield return Until(() => Raise.Count > so, 10f);
+        yield return Until(() => Raise.Count > soFar, 10f);
         Check("Mirage settings: UseMiragesLimit off can go past its limit", () =>
-            Raise.Count == so + 1 ? null : $"{Raise.Count - so} raised");
+            Raise.Count == soFar + 1 ? null : $"{Raise.Count - soFar} raised");
         c.MirageLimit.Value = true;
         c.RaiseChance.Value = 0f;
     }
@@ -1286,14 +1286,14 @@ internal static class SelfTest {
         cam.targetTexture = rt;
         cam.fieldOfView = 60;
         cam.enabled = true;
-        var f = UnityEngine.Object.Instantiate(p.allHelmetLights[0].gameObject, camGo.transform, false);
-        f.transform.localPosition = Vector3.zero;
-        f.transform.localRotation = Quaternion.identity;
-        f.SetActive(true);
-        var g = f.GetComponent<Light>();
-        g.enabled = true;
-        g.range = 20;
-        g.spotAngle = 110;
+        var flashlight = UnityEngine.Object.Instantiate(p.allHelmetLights[0].gameObject, camGo.transform, false);
+        flashlight.transform.localPosition = Vector3.zero;
+        flashlight.transform.localRotation = Quaternion.identity;
+        flashlight.SetActive(true);
+        var light = flashlight.GetComponent<Light>();
+        light.enabled = true;
+        light.range = 20;
+        light.spotAngle = 110;
         // The mimic is stopped first, so it doesn't move away from where the camera is aimed.
         m.enabled = false;
         if (m.agent != null) m.agent.enabled = false;
@@ -1692,9 +1692,9 @@ internal static class SelfTest {
             if (first == null) return "no body";
             // This reads the look back from the data the body would save, and compares every part
             // of it.
-            var suit = Looks.Choose(first.GetItemDataToSave());
-            return suit.Suit != first.Look.Suit || suit.Kind != first.Look.Kind ||
-                   suit.Flies != first.Look.Flies || suit.Tailor != first.Look.Tailor || !(suit.Cosmetics ?? new List<string>()).SequenceEqual(first.Look.Cosmetics ?? new List<string>())
+            var loaded = Looks.Choose(first.GetItemDataToSave());
+            return loaded.Suit != first.Look.Suit || loaded.Kind != first.Look.Kind ||
+                   loaded.Flies != first.Look.Flies || loaded.Tailor != first.Look.Tailor || !(loaded.Cosmetics ?? new List<string>()).SequenceEqual(first.Look.Cosmetics ?? new List<string>())
                 ? "it changed" : null;
         });
         // Its own turn, only with --ce-rnd: it needs Company R&D there at all.
@@ -1711,20 +1711,20 @@ internal static class SelfTest {
         // With --ce-measure: land on a few more moons and note how big each interior is.
         if (Environment.GetCommandLineArgs().Contains("--ce-measure")) {
             var names = new[] { "Level1Experimentation", "Level3Vow", "Level4March", "Level5Rend", "Level8Titan" };
-            for (int m2 = 0; m2 < names.Length; m2++) {
+            for (int i = 0; i < names.Length; i++) {
                 // Taking off comes first, and landing on the next moon follows.
                 sor.EndGameServerRpc((int)sor.localPlayerController.playerClientId);
                 yield return Until(() => sor.inShipPhase, 90);
                 if (!sor.inShipPhase) { Note("measuring stopped: couldn't take off"); break; }
                 yield return new WaitForSecondsRealtime(8f);
-                int id = Array.FindIndex(sor.levels, l => l.sceneName == names[m2]);
+                int id = Array.FindIndex(sor.levels, l => l.sceneName == names[i]);
                 if (sor.currentLevelID != id) {
                     sor.ChangeLevelServerRpc(id, UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits);
                     yield return new WaitForSecondsRealtime(12f);
                 }
                 sor.StartGameServerRpc();
                 yield return Until(() => sor.shipHasLanded && RoundManager.Instance.dungeonCompletedGenerating, 120);
-                if (!sor.shipHasLanded) { Note("measuring stopped: couldn't land on " + names[m2]); break; }
+                if (!sor.shipHasLanded) { Note("measuring stopped: couldn't land on " + names[i]); break; }
                 yield return new WaitForSecondsRealtime(8f);
                 Note($"size: {Size()}; {UnityEngine.Object.FindObjectsOfType<CrewBody>().Count(b => !b.isInShipRoom)} bodies placed");
             }
