@@ -154,7 +154,7 @@ internal static class Net
         if (NM?.SpawnManager == null || !NM.SpawnManager.SpawnedObjects.TryGetValue(id, out var obj)) return null;
         // Unity's null check: a destroyed object can still be listed in SpawnedObjects for a
         // moment.
-        if (obj == null) return null;                            // destroying, still listed for an instant
+        if (obj == null) return null;
         return obj.GetComponent<T>();
     }
 

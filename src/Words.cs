@@ -62,7 +62,7 @@ internal static class Words
         LoreText.Note note = null;
         // A nonzero key means a note was already chosen, so the note keeps saying the same thing.
         if (key != 0)
-            note = Text.ByKey(key); // a roll we already won: the note keeps saying the same thing
+            note = Text.ByKey(key);
         else if (!old && (parts.Count == 0 || rng.NextDouble() < Plugin.C.LoreNoteChance.Value))
             note = Text.PickNote(rng, Here(fresh), Allowed, used);
 
